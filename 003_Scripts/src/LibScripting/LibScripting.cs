@@ -1,0 +1,37 @@
+namespace DordeRa.LibScripting
+{
+	public class LibScripting : UFE_DramedorFrontEnd.Scripting.UFE_BaseSynchronization
+	{
+		public LibScripting()
+		{
+		}
+
+		#region Scripts
+
+		// -------------------------------------------------
+		// P A R A M E T E R S
+		// -------------------------------------------------
+
+		#region P A R A M E T E R S
+
+		#region Config
+
+		#endregion Config
+
+		#region Test
+
+		public void None(string x_filename, ulong x_nbWordToRead = 0, ulong x_startingWordToRead = 0)
+		{
+
+
+			Sync.Sleep(100);
+		}
+
+		#endregion Test
+
+		#endregion P A R A M E T E R S
+		#endregion Scripts
+	}
+
+
+}

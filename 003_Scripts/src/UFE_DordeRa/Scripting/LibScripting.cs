@@ -1,0 +1,11 @@
+using UFE_DramedorFrontEnd.Scripting;
+
+namespace DordeRa.LibScripting
+{   
+    public class LibScripting : UFE_BaseSynchronization
+    {
+        public LibScripting()
+        {
+        }
+    }
+}
