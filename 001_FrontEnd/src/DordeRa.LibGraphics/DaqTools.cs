@@ -78,7 +78,7 @@ namespace DordeRa.LibGraphics
                     return;
                 }
 
-                m_daqToCsv = new DaqProcess(x_amplitudeId == DaqProcess.AmplitudeId.DIFF ? (ushort)32 : LibDaqTools.NB_CHANNELS, LibDaqTools.FEBv2, LibDaqTools.CsvSeparator, 4000, true);
+                m_daqToCsv = new DaqProcess(x_amplitudeId == DaqProcess.AmplitudeId.Housekeeping ? (ushort)32 : LibDaqTools.NB_CHANNELS, LibDaqTools.FEBv2, LibDaqTools.CsvSeparator, 4000, true);
                 string l_dataFile;
                 if (!x_channels.MultiChannel)
                 {
@@ -95,7 +95,7 @@ namespace DordeRa.LibGraphics
 
         public static void DaqToPlotTimeHistogram(string x_file, ChannelsSelection x_channels, DaqProcess.EdgeType x_edgeType, bool x_dontCheckExtension = false, ulong x_nbWordToRead = 0)
         {
-            if (x_edgeType == DaqProcess.EdgeType.DIFF && x_channels.MultiChannel)
+            if (x_edgeType == DaqProcess.EdgeType.TimeDiff && x_channels.MultiChannel)
             {
                 LibDaqTools.UserInput.Show(string.Format("Impossible to perform TIME DIFF histogram with all channels at a time, channel '{0}' will be selected", x_channels.Channels[0]), "DAQ to Plot Time Histogram error", MessageSeverity.Error);
                 x_channels.MultiChannel = false;
@@ -155,7 +155,7 @@ namespace DordeRa.LibGraphics
                     LibDaqTools.UserInput.Show("Error:" + l_error, x_title, MessageSeverity.Error);
                 }
             }
-            else if (x_severity == DaqProcess.Severity.Critical)
+            else if (x_severity == DaqProcess.Severity.CriticalError)
             {
                 LibDaqTools.UserInput.Show("Processing encountered critical error(s): " + x_message, x_title, MessageSeverity.Error);
             }
@@ -184,7 +184,7 @@ namespace DordeRa.LibGraphics
                 l_plot.autoscaleX();
                 l_plot.autoscaleY();
                 l_plot.FileName = m_daqToCsv.FilenameIn;
-                if (m_daqToCsv.AmplitudeIdSelected != DaqProcess.AmplitudeId.TDIFF)
+                if (m_daqToCsv.AmplitudeIdSelected != DaqProcess.AmplitudeId.None)
                 {
                     l_plot.PlotType = m_daqToCsv.AmplitudeIdSelected.ToString();
                 }
@@ -203,7 +203,7 @@ namespace DordeRa.LibGraphics
                     LibDaqTools.UserInput.Show("Error:" + l_error, x_title, MessageSeverity.Error);
                 }
             }
-            else if (x_severity == DaqProcess.Severity.Critical)
+            else if (x_severity == DaqProcess.Severity.CriticalError)
             {
                 LibDaqTools.UserInput.Show("Processing encountered critical error(s): " + x_message, x_title, MessageSeverity.Error);
             }

@@ -7,6 +7,8 @@ namespace DordeRa.LibGraphics
     using Gtk;
     using DordeRa.LibScripting;
     using Color = DramedorFrontEnd.Tools.AmplHistoPlot.Color;
+    using Settings = DordeRa.LibScripting.Settings;
+    using Action = System.Action;
     using UFE_DramedorFrontEnd.ThreadSync;
     using DramedorFrontEnd.Config;
     using DramedorFrontEnd.Board;
@@ -34,27 +36,27 @@ namespace DordeRa.LibGraphics
 
             Action l_appTest = () =>
             {
-                m_appMenu.ProcessDaqFileWithChannelSelection((x_file, x_ch) => DaqTools.DaqToPlotAmplitudeHistogram(x_file, x_ch, DaqProcess.AmplitudeId.TOT, true, true), x_guiApp.DaqFilename, true);
+                m_appMenu.ProcessDaqFileWithChannelSelection((x_file, x_ch) => DaqTools.DaqToPlotAmplitudeHistogram(x_file, x_ch, DaqProcess.AmplitudeId.CompareLG, true, true), x_guiApp.DaqFilename, true);
             };
 
             Action l_appDaqToPlotTimeOver = () =>
             {
-                m_appMenu.ProcessDaqFileWithChannelSelection((x_file, x_ch) => DaqTools.DaqToPlotAmplitudeHistogram(x_file, x_ch, DaqProcess.AmplitudeId.TOA, true, true), x_guiApp.DaqFilename, true);
+                m_appMenu.ProcessDaqFileWithChannelSelection((x_file, x_ch) => DaqTools.DaqToPlotAmplitudeHistogram(x_file, x_ch, DaqProcess.AmplitudeId.CompareHG, true, true), x_guiApp.DaqFilename, true);
             };
 
             Action l_appDaqToPlotTimeDiff= () =>
             {
-                m_appMenu.ProcessDaqFileWithChannelSelection((x_file, x_ch) => DaqTools.DaqToPlotTimeHistogram(x_file, x_ch, DaqProcess.EdgeType.DIFF, true), x_guiApp.DaqFilename, true);
+                m_appMenu.ProcessDaqFileWithChannelSelection((x_file, x_ch) => DaqTools.DaqToPlotTimeHistogram(x_file, x_ch, DaqProcess.EdgeType.TimeDiff, true), x_guiApp.DaqFilename, true);
             };
 
             Action l_appDaqToPlotAmplitude = () =>
             {
-                m_appMenu.ProcessDaqFileWithChannelSelection((x_file, x_ch) => DaqTools.DaqToPlotAmplitude(x_file, x_ch, DaqProcess.AmplitudeId.DIFF, true, true), x_guiApp.DaqFilename, true);
+                m_appMenu.ProcessDaqFileWithChannelSelection((x_file, x_ch) => DaqTools.DaqToPlotAmplitude(x_file, x_ch, DaqProcess.AmplitudeId.Housekeeping, true, true), x_guiApp.DaqFilename, true);
             };
 
             Action<bool> l_appMonitoring = (bool x_modal) =>
             {
-                m_appMenu.ProcessWithChannelSelection((x_file, x_ch) => DaqTools.startMonitoring(x_file, x_ch, DaqProcess.AmplitudeId.TOA, m_link.Writer, x_modal));
+                m_appMenu.ProcessWithChannelSelection((x_file, x_ch) => DaqTools.startMonitoring(x_file, x_ch, DaqProcess.AmplitudeId.CompareHG, m_link.Writer, x_modal));
             };
 
             Action<bool> l_feb_v2_change = (bool x_bool) =>
@@ -62,7 +64,7 @@ namespace DordeRa.LibGraphics
                 LibDaqTools.FEBv2 = x_bool;
             };
 
-            m_appBoardTab = new AppBoardTab(x_box, l_appDaqToPlotTimeOver, l_appTest, l_appDaqToPlotTimeDiff, l_appDaqToPlotAmplitude, () => l_appMonitoring(false), m_settings.LibSettings.BoardLibSettings.Readout.MonitoringQueue, x_on_feb_v2_changed: l_feb_v2_change);
+            m_appBoardTab = new AppBoardTab(x_box, l_appDaqToPlotTimeOver, l_appTest, l_appDaqToPlotTimeDiff, l_appDaqToPlotAmplitude, () => l_appMonitoring(false), m_settings.LibSettings.BoardLibSettings.Readout.MonitoringQueue, x_FEBv2: l_feb_v2_change);
             m_appBoardTab.FEB_v2 = m_settings.AppSettings.Board.FEB_V2;
             m_link.OnFirmwareVersionGot += (x_version, x_warning) =>
             {

@@ -1,11 +1,7 @@
 namespace DordeRa.LibScripting
 {
-	public class LibScripting : UFE_DramedorFrontEnd.Scripting.UFE_BaseSynchronization
+	public partial class LibScripting : UFE_DramedorFrontEnd.Scripting.UFE_BaseSynchronization
 	{
-		public LibScripting()
-		{
-		}
-
 		#region Scripts
 
 		// -------------------------------------------------

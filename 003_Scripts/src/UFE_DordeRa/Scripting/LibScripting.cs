@@ -2,10 +2,7 @@ using UFE_DramedorFrontEnd.Scripting;
 
 namespace DordeRa.LibScripting
 {   
-    public class LibScripting : UFE_BaseSynchronization
+    public partial class LibScripting : UFE_BaseSynchronization
     {
-        public LibScripting()
-        {
-        }
     }
 }

@@ -1,5 +1,6 @@
 using Gtk;
 using System;
+using Action = System.Action;
 
 namespace DordeRa.LibGraphics
 {

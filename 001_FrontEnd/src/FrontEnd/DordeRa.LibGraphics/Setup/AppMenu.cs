@@ -7,7 +7,7 @@ namespace DordeRa.LibGraphics
     using DramedorFrontEnd.GuiTools;
     using DramedorFrontEnd.Graphics;
     using DramedorFrontEnd.Tools;
-    using DramedorFrontEnd.Tools.AmplHistoPlot;
+    using static DramedorFrontEnd.Tools.AmplHistoPlot;
     using DordeRa.LibScripting;
     using static DordeRa.LibScripting.DaqProcess;
     using static DordeRa.LibScripting.LibDaqTools;
@@ -38,22 +38,22 @@ namespace DordeRa.LibGraphics
             GuiMenu.AddMenuItem(l_processMenu, "DaqToCsv", () => OnDaqToCsv());
 
             GuiMenu.AddMenuSeparator(l_processMenu);
-            GuiMenu.AddMenuItem(l_processMenu, "DaqToAmplHistoHG", () => OnDaqToAmplHisto(AmplitudeId.HG));
-            GuiMenu.AddMenuItem(l_processMenu, "DaqToAmplHistoLG", () => OnDaqToAmplHisto(AmplitudeId.LG));
+            GuiMenu.AddMenuItem(l_processMenu, "DaqToAmplHistoHG", () => OnDaqToAmplHisto(AmplitudeId.CompareHG));
+            GuiMenu.AddMenuItem(l_processMenu, "DaqToAmplHistoLG", () => OnDaqToAmplHisto(AmplitudeId.CompareLG));
 
             GuiMenu.AddMenuSeparator(l_processMenu);
             GuiMenu.AddMenuItem(l_processMenu, "DaqToTimeHistoRising", () => OnDaqToTimeHisto(EdgeType.RisingEdge));
             GuiMenu.AddMenuItem(l_processMenu, "DaqToTimeHistoFalling", () => OnDaqToTimeHisto(EdgeType.FallingEdge));
-            GuiMenu.AddMenuItem(l_processMenu, "DaqToTimeHistoDiff", () => OnDaqToTimeHisto(EdgeType.DiffEdge));
+            GuiMenu.AddMenuItem(l_processMenu, "DaqToTimeHistoDiff", () => OnDaqToTimeHisto(EdgeType.TimeDiff));
 
             GuiMenu.AddMenuSeparator(l_processMenu);
-            GuiMenu.AddMenuItem(l_processMenu, "PlotAmplHistoHG", () => OnPlotAmplHisto(AmplitudeId.HG));
-            GuiMenu.AddMenuItem(l_processMenu, "PlotAmplHistoLG", () => OnPlotAmplHisto(AmplitudeId.LG));
+            GuiMenu.AddMenuItem(l_processMenu, "PlotAmplHistoHG", () => OnPlotAmplHisto(AmplitudeId.CompareHG));
+            GuiMenu.AddMenuItem(l_processMenu, "PlotAmplHistoLG", () => OnPlotAmplHisto(AmplitudeId.CompareLG));
 
             GuiMenu.AddMenuSeparator(l_processMenu);
             GuiMenu.AddMenuItem(l_processMenu, "PlotTimeHistoRising", () => OnPlotTimeHisto(EdgeType.RisingEdge));
             GuiMenu.AddMenuItem(l_processMenu, "PlotTimeHistoFalling", () => OnPlotTimeHisto(EdgeType.FallingEdge));
-            GuiMenu.AddMenuItem(l_processMenu, "PlotTimeHistoDiff", () => OnPlotTimeHisto(EdgeType.DiffEdge));
+            GuiMenu.AddMenuItem(l_processMenu, "PlotTimeHistoDiff", () => OnPlotTimeHisto(EdgeType.TimeDiff));
 
         }
 
@@ -73,7 +73,7 @@ namespace DordeRa.LibGraphics
             ProcessDaqFileWithChannelSelection((x_file, x_chsel) =>
             {
                 ulong l_nbmax = m_appSettings.AppSettings.DataProcessing.NbMaxWordConv;
-                DaqToAmplitudeHistogram(x_file, x_chsel, x_amplitudeId, readCount: l_nbmax);
+                DaqToAmplitudeHistogram(x_file, x_chsel, x_amplitudeId, x_nbWordToRead: l_nbmax);
             }, m_guiApp.DaqFilename);
         }
 
@@ -82,7 +82,7 @@ namespace DordeRa.LibGraphics
             ProcessDaqFileWithChannelSelection((x_file, x_chsel) =>
             {
                 ulong l_nbmax = m_appSettings.AppSettings.DataProcessing.NbMaxWordConv;
-                DaqToTimeHistogram(x_file, x_chsel, x_edgeType, readCount: l_nbmax);
+                DaqToTimeHistogram(x_file, x_chsel, x_edgeType, x_nbWordToRead: l_nbmax);
             }, m_guiApp.DaqFilename);
         }
 
@@ -91,14 +91,14 @@ namespace DordeRa.LibGraphics
             ProcessDaqFileWithChannelSelection((x_file,x_chsel) =>
             {
                 ulong l_nbmax = m_appSettings.AppSettings.DataProcessing.NbMaxWordConv;
-                DaqTools.DaqToPlotAmplitudeHistogram(x_file, x_chsel,x_amplitudeId,readCount: l_nbmax);
+                DaqTools.DaqToPlotAmplitudeHistogram(x_file, x_chsel,x_amplitudeId,x_nbWordToRead: l_nbmax);
             }, m_guiApp.DaqFilename);
         }
         private void OnPlotTimeHisto(EdgeType x_edgeType)
         {
             ProcessDaqFileWithChannelSelection((x_file, x_chsel)
                 =>
-                DaqTools.DaqToPlotTimeHistogram(x_file, x_chsel, x_edgeType, readCount: m_appSettings.AppSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
+                DaqTools.DaqToPlotTimeHistogram(x_file, x_chsel, x_edgeType, x_nbWordToRead: m_appSettings.AppSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
         }
         #endregion
 

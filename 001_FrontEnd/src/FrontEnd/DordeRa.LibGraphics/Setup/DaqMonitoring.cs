@@ -1,4 +1,4 @@
-using DramedorFrontEnd.Tools.AmplHistoPlot;
+using static DramedorFrontEnd.Tools.AmplHistoPlot;
 using static DordeRa.LibScripting.DaqProcess;
 
 namespace DordeRa.LibGraphics

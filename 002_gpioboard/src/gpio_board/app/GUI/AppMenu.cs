@@ -6,6 +6,7 @@ using DramedorFrontEnd.Graphics;
 using DramedorFrontEnd.Tools;
 using DordeRa.LibGraphics;
 using DordeRa.LibScripting;
+using Settings = DordeRa.LibScripting.Settings;
 
 namespace DordeRa.App
 {

@@ -1,9 +1,9 @@
-using UnigeFrontEnd.Scripting;
+using UFE_DramedorFrontEnd.Scripting;
 using System;
 
 namespace DordeRa.LibScripting
 {
-    public class LibScripting:UFE_BaseSynchronization
+    public partial class LibScripting:UFE_BaseSynchronization
     {
         // Scripting constructors are using no arguments
 
@@ -17,7 +17,7 @@ namespace DordeRa.LibScripting
         {
             get
             {
-                return 0;
+                return LibDaqTools.ProgressValue;
             }
         }
 

@@ -1,4 +1,4 @@
-using UnigeFrontEnd.Tools;
+using DramedorFrontEnd.Tools;
 
 namespace DordeRa.LibScripting
 {
@@ -7,10 +7,10 @@ namespace DordeRa.LibScripting
         //----------------
         // Generic part
         //----------------
-        Settings<BaseAppSettings.Application> m_appSettings;
+        Settings<MyAppSettings.Application> m_appSettings;
 
         public ILibSettings LibSettings { get { return m_appSettings; } }
-        public BaseAppSettings.Application AppSettings { get { return m_appSettings.AppSettings; } }
+        public MyAppSettings.Application AppSettings { get { return m_appSettings.AppSettings; } }
 
         //----------------
         // Library specific
@@ -18,7 +18,7 @@ namespace DordeRa.LibScripting
 
         public Settings(string x_settingsFilename, string x_settingsDefaultFilename)
         {
-            m_appSettings = new Settings<BaseAppSettings.Application>(x_settingsFilename, x_settingsDefaultFilename);
+            m_appSettings = new Settings<MyAppSettings.Application>(x_settingsFilename, x_settingsDefaultFilename);
         }
     }
 }

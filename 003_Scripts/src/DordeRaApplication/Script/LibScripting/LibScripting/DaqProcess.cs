@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using DramedorFrontEnd.Tools.AmplHistoPlot;
-using DramedorFrontEnd.Tools.AmplPlot;
+using static DramedorFrontEnd.Tools.AmplHistoPlot;
+using static DramedorFrontEnd.Tools.AmplPlot;
 using UFE_DramedorFrontEnd.Protocol;
 
 namespace DordeRa.LibScripting
