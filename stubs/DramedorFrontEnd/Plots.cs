@@ -212,6 +212,8 @@ namespace DramedorFrontEnd.Tools
             m_plot = x_plot;
             m_message = message;
             Modal = modal;
+            SetDefaultSize(480, 320);
+            WindowPosition = Gtk.WindowPosition.Center;
             m_summary.Selectable = true;
             Add(m_summary);
             OnPlot(false);
@@ -243,6 +245,8 @@ namespace DramedorFrontEnd.Tools
         public PlotWindow(AmplPlot x_plot, UserInput x_userInput, string message = "", AmplHistoPlot.Color[] colors = null)
             : base(string.Format("{0} - {1}", x_plot.FileName, x_plot.PlotType))
         {
+            SetDefaultSize(480, 320);
+            WindowPosition = Gtk.WindowPosition.Center;
             m_summary.Selectable = true;
             m_summary.Text = x_plot.Summary() + message;
             Add(m_summary);
