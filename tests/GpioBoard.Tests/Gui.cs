@@ -113,8 +113,19 @@ namespace GpioBoard.Tests
     {
         public static string Dir { get; private set; }
 
+        /// <summary>
+        /// Each window of a test adds handlers to the static conversion events: a new test starts without them.
+        /// </summary>
+        public static void ResetStatics()
+        {
+            var l_flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            typeof(DordeRa.LibScripting.LibDaqTools).GetField("ConversionFinished", l_flags).SetValue(null, null);
+            typeof(DordeRa.LibGraphics.LibGraphics).Assembly.GetType("DordeRa.LibGraphics.DaqTools").GetField("ConversionFinished", l_flags).SetValue(null, null);
+        }
+
         public static void Prepare(Action<JObject> x_settings = null, Action<JObject> x_desc = null)
         {
+            ResetStatics();
             string l_shipped = AppDomain.CurrentDomain.BaseDirectory;
             Dir = Path.Combine(Path.GetTempPath(), "gpioboard-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
