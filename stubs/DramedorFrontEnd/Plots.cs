@@ -214,7 +214,6 @@ namespace DramedorFrontEnd.Tools
             Modal = modal;
             SetDefaultSize(480, 320);
             WindowPosition = Gtk.WindowPosition.Center;
-            m_summary.Selectable = true;
             Add(m_summary);
             OnPlot(false);
             if (onClose != null)
@@ -247,7 +246,6 @@ namespace DramedorFrontEnd.Tools
         {
             SetDefaultSize(480, 320);
             WindowPosition = Gtk.WindowPosition.Center;
-            m_summary.Selectable = true;
             m_summary.Text = x_plot.Summary() + message;
             Add(m_summary);
             ShowAll();

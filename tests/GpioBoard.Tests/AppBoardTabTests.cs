@@ -1,0 +1,88 @@
+using System;
+using System.IO;
+using System.Linq;
+using DramedorFrontEnd.GuiTools;
+using DramedorFrontEnd.Tools;
+using Gtk;
+using Xunit;
+
+namespace GpioBoard.Tests
+{
+    /// <summary>
+    /// The application buttons that LibGraphics packs into the Board tab.
+    /// </summary>
+    public class AppBoardTabTests : IDisposable
+    {
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("UFE_STANDIN_DAQ", null);
+        }
+
+        static void ChooseAllChannels()
+        {
+            Gui.Answer<ChannelSelectDialog>(ResponseType.Ok, x_dialog => Gui.Find<CheckButton>(x_dialog, x_c => x_c.Label == "All channels").Active = true);
+        }
+
+        static T WaitForWindow<T>(Func<T, bool> x_ready) where T : Window
+        {
+            T l_window = null;
+            Gui.WaitFor(() => (l_window = Window.ListToplevels().OfType<T>().FirstOrDefault(x_w => x_w.Visible && x_ready(x_w))) != null, "a " + typeof(T).Name);
+            return l_window;
+        }
+
+        [Theory]
+        [InlineData(false, "CH0 HV0(V): 1 points, last 70.028", "CH16 3V3_MAX10_ADC(V): 1 points, last 0.098")]
+        [InlineData(true, "CH0 HV0(V): 1 points, last 6.564", "CH16 POWER_MEZZA_T2V2(°C): 1 points, last 274.580")]
+        public void PlotHkbConvertsTheHousekeepingWordsOfTheFebVersion(bool x_febV2, string x_channel0, string x_channel16)
+        {
+            var l_window = App.Start();
+            try
+            {
+                string l_daq = App.WriteWords("hk.daq", 0xE0000FFF, 0xE0100064);
+                Gui.Run(() => l_window.DaqFilename = l_daq);
+                if (x_febV2)
+                    Gui.Run(() => Gui.Find<CheckButton>(l_window, x_c => x_c.Name == "chkFEBv2").Click());
+                Gui.Post(() => Gui.Find<Button>(l_window, x_b => x_b.Label == "Plot HKB").Click());
+                ChooseAllChannels();
+                var l_plot = WaitForWindow<PlotWindow>(x_w => true);
+                var l_lines = Gui.Run(() => l_plot.SummaryText).Split('\n');
+                Assert.Contains(x_channel0, l_lines);
+                Assert.Contains(x_channel16, l_lines);
+            }
+            finally
+            {
+                App.Close(l_window);
+            }
+        }
+
+        [Fact]
+        public void HgMonitoringCountsTheHgWordsOfTheDaq()
+        {
+            var l_window = App.Start();
+            try
+            {
+                var l_words = Enumerable.Repeat(0x30202010u, 3).Concat(Enumerable.Repeat(0x30902020u, 5))
+                    .Concat(new[] { 0x30903020u, 0x20904020u, 0x00100001u }).ToArray();
+                Environment.SetEnvironmentVariable("UFE_STANDIN_DAQ", App.WriteWords("hg.daq", l_words));
+                Gui.Run(() => l_window.DaqFilename = Path.Combine(App.Dir, "run.daq"));
+                Gui.Post(() => Gui.Find<Button>(l_window, x_b => x_b.Label == "HG Monitoring Plot").Click());
+                ChooseAllChannels();
+                Gui.Click(l_window, "Connect");
+                Gui.Click(l_window, "Start DAQ");
+                var l_plot = WaitForWindow<HistogramPlotWindow>(x_w => x_w.SummaryText.Contains("CH9"));
+                Assert.Equal(new[] { "CH2: 3 events, mean 16.00", "CH9: 5 events, mean 32.00" }, Gui.Run(() => l_plot.SummaryText).Split('\n').Take(2));
+
+                Gui.Post(() => Gui.Find<Button>(l_window, x_b => x_b.Label == "HG Monitoring Plot").Click());
+                Assert.Equal("Error: Monitoring window is already connected!", Gui.Answer<MessageDialog>(ResponseType.Ok));
+
+                Gui.Run(() => l_plot.ProcessEvent(Gdk.EventHelper.New(Gdk.EventType.Delete)));
+                Gui.Post(() => Gui.Find<Button>(l_window, x_b => x_b.Label == "HG Monitoring Plot").Click());
+                Gui.Answer<ChannelSelectDialog>(ResponseType.Cancel);
+            }
+            finally
+            {
+                App.Close(l_window);
+            }
+        }
+    }
+}
