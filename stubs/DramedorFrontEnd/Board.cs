@@ -146,11 +146,15 @@ namespace DramedorFrontEnd.Board
             return true;
         }
 
-        static uint Address(DataTreeVar x_var)
+        /// <summary>
+        /// The board address of a value: GUI (4 bits), array (4 bits), variable (8 bits), element (16 bits).
+        /// </summary>
+        uint Address(DataTreeVar x_var)
         {
-            var l_gui = Array.IndexOf(x_var.Array.Gui.Arrays, x_var.Array);
-            var l_var = x_var.Array.Desc.Variables.IndexOf(x_var.Desc);
-            return (uint)((l_gui & 0xFF) << 24 | (l_var & 0xFF) << 16 | (x_var.Array.Desc.Offset + x_var.Index) & 0xFFFF);
+            int l_gui = Array.IndexOf(DataTree.GuiRoots, x_var.Array.Gui);
+            int l_array = Array.IndexOf(x_var.Array.Gui.Arrays, x_var.Array);
+            int l_var = x_var.Array.Desc.Variables.IndexOf(x_var.Desc);
+            return (uint)(l_gui & 0xF) << 28 | (uint)(l_array & 0xF) << 24 | (uint)(l_var & 0xFF) << 16 | (uint)(x_var.Array.Desc.Offset + x_var.Index) & 0xFFFF;
         }
 
         /// <summary>
