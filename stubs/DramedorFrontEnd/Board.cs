@@ -66,7 +66,7 @@ namespace DramedorFrontEnd.Board
         public MainThread MainThread { get; }
         public UserInput UserInput { get; }
         public IUFE_ThreadSyncWriter Writer { get { return m_monitoring; } }
-        public bool Connected { get { return Protocol != null; } }
+        bool Connected { get { return Protocol != null; } }
 
         public event Action OnDaqBeforeStart;
         public event Action OnDaqEnded;

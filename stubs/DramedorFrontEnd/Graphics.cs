@@ -132,8 +132,6 @@ namespace DramedorFrontEnd.Graphics
             PackStart(l_scroll, true, true, 0);
         }
 
-        public string LogText { get { return m_log.Buffer.Text; } }
-
         public void Initialize(BoardLink x_link)
         {
             x_link.OnLog += x_text => x_link.MainThread.RunOnMainThread(() =>
@@ -167,7 +165,6 @@ namespace DramedorFrontEnd.Graphics
         public event Action<string, DataTreeRoot> ConfigLoaded;
         public event Action<string> ConfigSaved;
         public bool FileChanged { get; set; }
-        public bool SocketServerRunning { get { return m_server != null; } }
 
         string[] Filter { get { return m_extension == ConfigFileExtension.Xml ? new[] { "XML configuration", "*.xml" } : new[] { "JSON configuration", "*.json" }; } }
 

@@ -20,8 +20,8 @@ namespace UFE_DramedorFrontEnd
 
         BinaryReader m_daq;
 
-        public Dictionary<uint, uint> Configuration { get; } = new Dictionary<uint, uint>();
-        public Dictionary<uint, byte> Eeprom { get; } = new Dictionary<uint, byte>();
+        internal Dictionary<uint, uint> Configuration { get; } = new Dictionary<uint, uint>();
+        internal Dictionary<uint, byte> Eeprom { get; } = new Dictionary<uint, byte>();
 
         internal string Firmware
         {
