@@ -49,14 +49,10 @@ namespace DramedorFrontEnd.Tools
         {
             Selection = x_channels;
             Histogram = x_histogram;
-            Monitoring = x_monitoring;
-            setDefaultXscale();
-            autoscaleY();
         }
 
         public ChannelsSelection Selection { get; }
         public HistogramData Histogram { get; }
-        public bool Monitoring { get; }
         public string FileName { get; set; }
         public string PlotType { get; set; }
         public bool Errors { get; set; }
