@@ -56,6 +56,33 @@ namespace GpioBoard.Tests
         }
 
         [Fact]
+        public void PlotHgAndPlotTDiffOpenHistogramWindows()
+        {
+            var l_window = App.Start();
+            try
+            {
+                uint Edge(bool x_falling, uint x_time) => (x_falling ? 0x20004000u : 0x20000000u) | x_time;
+                var l_words = Enumerable.Repeat(0x30202010u, 3).Concat(Enumerable.Repeat(0x30902020u, 5)).Concat(new[] { Edge(false, 100), Edge(true, 150) });
+                string l_daq = App.WriteWords("histo.daq", l_words.ToArray());
+                Gui.Run(() => l_window.DaqFilename = l_daq);
+                Gui.Post(() => Gui.Find<Button>(l_window, x_b => x_b.Label == "PlotHG").Click());
+                ChooseAllChannels();
+                var l_plot = WaitForWindow<HistogramPlotWindow>(x_w => true);
+                Assert.Equal(new[] { "CH2: 3 events, mean 16.00", "CH9: 5 events, mean 32.00" }, Gui.Run(() => l_plot.SummaryText).Split('\n').Take(2));
+
+                Gui.Post(() => Gui.Find<Button>(l_window, x_b => x_b.Label == "Plot TDiff").Click());
+                ChooseAllChannels();
+                Assert.StartsWith("DAQ to Plot Time Histogram error: Impossible to perform TIME DIFF histogram with all channels at a time, channel '0'", Gui.Answer<MessageDialog>(ResponseType.Ok));
+                l_plot = WaitForWindow<HistogramPlotWindow>(x_w => x_w != l_plot);
+                Assert.StartsWith("CH0: 1 events, mean 50.00", Gui.Run(() => l_plot.SummaryText));
+            }
+            finally
+            {
+                App.Close(l_window);
+            }
+        }
+
+        [Fact]
         public void HgMonitoringCountsTheHgWordsOfTheDaq()
         {
             var l_window = App.Start();

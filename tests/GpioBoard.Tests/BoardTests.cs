@@ -42,6 +42,44 @@ namespace GpioBoard.Tests
         }
 
         [Fact]
+        public void AppVersionShowsTheBoardFirmwareVersion()
+        {
+            Environment.SetEnvironmentVariable("UFE_STANDIN_FIRMWARE", "1.2 1.0 1.0 2.1");
+            var l_window = App.Start();
+            try
+            {
+                Gui.Click(l_window, "Connect");
+                Gui.Post(() => Gui.Menu(l_window, "App")["Version"].Activate());
+                Assert.Equal("Application versions: 1.2 1.0 1.0 2.1", Gui.Answer<MessageDialog>(ResponseType.Ok));
+            }
+            finally
+            {
+                App.Close(l_window);
+            }
+        }
+
+        [Fact]
+        public void EthernetLinkConnectsThroughTheEthernetProtocol()
+        {
+            var l_window = App.Start(x_settings => x_settings["BoardLibSettings"]["Configuration"]["BoardOnEthernet"]["Enabled"] = true);
+            try
+            {
+                Gui.Run(() =>
+                {
+                    Assert.Contains("(Ethernet link)", Gui.Find<Label>(l_window, x_l => x_l.Name == "lblAppTitle").Text);
+                    Assert.DoesNotContain("Upgrade FX3 firmware...", Gui.Menu(l_window, "Util").Keys);
+                    Assert.IsType<EthBoardLink>(l_window.Link);
+                });
+                Gui.Click(l_window, "Connect");
+                Gui.WaitFor(() => Gui.All(l_window).OfType<Label>().Any(x_l => x_l.Text == "Firmware version: 1.0 1.0 1.0 0.1"), "the firmware version");
+            }
+            finally
+            {
+                App.Close(l_window);
+            }
+        }
+
+        [Fact]
         public void DaqWritesTheBoardWordsToTheFileAndTheMonitoringQueue()
         {
             var l_window = App.Start();

@@ -104,6 +104,15 @@ namespace GpioBoard.Tests
         {
             Run(() => Find<Button>(x_root, x_b => x_b.Label == x_label).Click());
         }
+
+        /// <summary>
+        /// The items of one menu of the menu bar, by their labels.
+        /// </summary>
+        public static Dictionary<string, MenuItem> Menu(Widget x_root, string x_menu)
+        {
+            var l_menu = Find<MenuItem>(x_root, x_m => x_m.Child is Label l_label && l_label.Text == x_menu);
+            return ((Gtk.Menu)l_menu.Submenu).Children.OfType<MenuItem>().Where(x_m => x_m.Child is Label).ToDictionary(x_m => ((Label)x_m.Child).Text);
+        }
     }
 
     /// <summary>
