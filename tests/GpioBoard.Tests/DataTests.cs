@@ -133,6 +133,38 @@ namespace GpioBoard.Tests
         }
 
         [Fact]
+        public void GtsTimeWaiverOfAnotherFormatIsRefusedAndTheNextConversionRuns()
+        {
+            string l_daq = Daq("waiver", 0x00100005);
+            LibDaqTools.GtsAndGateCheck(l_daq, x_gtsTimeWaiver: new int[1, 3]);
+            LibDaqTools.DaqToCsv(l_daq);
+            Assert.Equal(new[] { "GTS/Gate check: Error while invoking GtsAndGateCheck : The  format for GTS Time Waiver is int[N,2]", "DAQ to CSV: Processing completed without errors" }, m_shown);
+        }
+
+        [Fact]
+        public void OneDaqProcessWritesEachConversionToItsOwnFile()
+        {
+            string l_daq = Daq("again", 0x30302064, 0x30302064);
+            var l_ends = new List<string>();
+            Action<string, DaqProcess.Severity, string> l_end = (x_message, x_severity, x_title) => l_ends.Add(x_title + ": " + x_message);
+            string Out(string x_name) => Path.Combine(m_dir, x_name + ".csv");
+            var l_histo = new DaqProcess(LibDaqTools.NB_CHANNELS, false);
+            l_histo.startDaqToCsv(l_daq, Out("first"), l_end);
+            l_histo.startDaqToCsv(l_daq, Out("second"), l_end);
+            l_histo.startDaqToAmplitudeHisto(l_daq, Out("ampl"), l_end, DaqProcess.AmplitudeId.CompareHG, Channel(3));
+            l_histo.startDaqToTimeHisto(l_daq, Out("time"), l_end, DaqProcess.EdgeType.RisingEdge, Channel(3));
+            var l_plot = new DaqProcess(32, false, ";", 4000, true);
+            l_plot.startDaqToAmplitude(l_daq, Out("plot1"), l_end, DaqProcess.AmplitudeId.CompareHG, Channel(3));
+            l_plot.startDaqToAmplitude(l_daq, Out("plot2"), l_end, DaqProcess.AmplitudeId.CompareHG, Channel(3));
+
+            Assert.All(l_ends, x_end => Assert.EndsWith(": ", x_end));
+            Assert.Equal(File.ReadAllLines(Out("first")), File.ReadAllLines(Out("second")));
+            Assert.Equal(3, File.ReadAllLines(Out("second")).Length);
+            Assert.StartsWith("Index;CH3", File.ReadLines(Out("time")).First());
+            Assert.Equal(File.ReadAllLines(Out("plot1")), File.ReadAllLines(Out("plot2")));
+        }
+
+        [Fact]
         public void HousekeepingExtractionWritesRawConvertedAndStatistics()
         {
             Daq("hk", 0xE0000800, 0xE0000FFF, 0xF0010000);

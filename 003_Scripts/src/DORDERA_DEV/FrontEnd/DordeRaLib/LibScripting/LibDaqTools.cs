@@ -114,6 +114,7 @@ namespace DordeRa.LibScripting
                 }
                 catch (IndexOutOfRangeException e)
                 {
+                    m_daqToCsv = null;
                     UserInput.Show("Error while invoking GtsAndGateCheck : " + e.Message, "GTS/Gate check", MessageSeverity.Error);
                     ConversionFinished?.Invoke("");
                     return;

@@ -252,7 +252,7 @@ namespace DordeRa.LibScripting
             FilenameIn = x_daqFileIn;
             FilenameOut = x_csvFileOut;
 
-            if (m_write == null)
+            if (m_write == null || m_writer != null)
             {
                 m_write = write;
                 m_writer = File.CreateText(x_csvFileOut);
@@ -1231,7 +1231,7 @@ namespace DordeRa.LibScripting
 
             // Nothing should be done in case of data only
 
-            if (m_write == null && !DataOnly)
+            if ((m_write == null || m_writer != null) && !DataOnly)
             {
                 m_write = write;
                 m_writer = File.CreateText(x_csvFileOut);
@@ -1285,7 +1285,7 @@ namespace DordeRa.LibScripting
 
             // Nothing should be done in case of data only
 
-            if (m_write == null && !DataOnly)
+            if ((m_write == null || m_writer != null) && !DataOnly)
             {
                 m_write = write;
                 m_writer = File.CreateText(x_csvFileOut);
@@ -1338,7 +1338,7 @@ namespace DordeRa.LibScripting
             SelectedChannels = x_selectedChannels;
 
             // Nothing should be done in case of data only
-            if (m_write == null && !DataOnly)
+            if ((m_write == null || m_writer != null) && !DataOnly)
             {
                 m_write = write;
                 m_writer = File.CreateText(x_csvFileOut);
