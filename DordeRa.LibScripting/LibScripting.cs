@@ -3,7 +3,7 @@ using System;
 
 namespace DordeRa.LibScripting
 {
-    public partial class LibScripting:UFE_BaseSynchronization
+    public partial class LibScripting : UFE_BaseSynchronization
     {
         // Scripting constructors are using no arguments
 
