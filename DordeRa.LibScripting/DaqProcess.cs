@@ -210,7 +210,7 @@ namespace DordeRa.LibScripting
             NbChannels = x_nbChannels;
             if (!x_stdPlot)
             {
-                HistogramData = new HistogramData(x_nbChannels, HISTO_BIN_NB, 6);
+                HistogramData = new HistogramData(x_nbChannels, HISTO_BIN_NB, (int)BinErrorType.NB);
             }
             else
             {
@@ -642,19 +642,19 @@ namespace DordeRa.LibScripting
                 if (((x_word >> 12) & l_mask) == (UInt32)x_amplitudeId)
                 {
                     l_mask = 0xFF;
-                    byte x_channel = (byte)((x_word >> 20) & l_mask);
+                    byte l_channel = (byte)((x_word >> 20) & l_mask);
                     l_mask = 0xFFF;
-                    ushort l_tmp = (ushort)((x_word) & l_mask);
-                    if (x_channel < x_histo.NbChannels)
+                    ushort l_amplitude = (ushort)((x_word) & l_mask);
+                    if (l_channel < x_histo.NbChannels)
                     {
-                        if (x_histo.Data[x_channel][l_tmp] < UInt64.MaxValue)
+                        if (x_histo.Data[l_channel][l_amplitude] < UInt64.MaxValue)
                         {
-                            x_histo.Data[x_channel][l_tmp]++;
+                            x_histo.Data[l_channel][l_amplitude]++;
                         }
                         // Count of events in histogram. No overload computation
-                        if (x_histo.NbBinEvents[x_channel] < UInt64.MaxValue)
+                        if (x_histo.NbBinEvents[l_channel] < UInt64.MaxValue)
                         {
-                            x_histo.NbBinEvents[x_channel]++;
+                            x_histo.NbBinEvents[l_channel]++;
                         }
                     }
                     else
@@ -714,15 +714,15 @@ namespace DordeRa.LibScripting
                 if (UFE_Protocol.Mask.getWordId(x_word) == (UInt32)WordId.HouseKeeping)
                 {
                     l_mask = 0x1F;
-                    byte x_channel = (byte)((x_word >> 16) & l_mask);
+                    byte l_channel = (byte)((x_word >> 16) & l_mask);
                     l_mask = 0xFFFF;
                     ushort l_data = (ushort)((x_word) & l_mask);
-                    if (x_channel < x_data.NbChannels)
+                    if (l_channel < x_data.NbChannels)
                     {
-                        if (x_data.Index[x_channel] < x_data.Xmax)
+                        if (x_data.Index[l_channel] < x_data.Xmax)
                         {
-                            x_data.Data[x_channel][x_data.Index[x_channel]] = (x_data.Conversion[x_channel] != null) ? x_data.Conversion[x_channel](l_data) : l_data;
-                            x_data.Index[x_channel]++;
+                            x_data.Data[l_channel][x_data.Index[l_channel]] = (x_data.Conversion[l_channel] != null) ? x_data.Conversion[l_channel](l_data) : l_data;
+                            x_data.Index[l_channel]++;
                         }
                     }
                 }
@@ -795,7 +795,7 @@ namespace DordeRa.LibScripting
                         WordId l_dataExpected = WordId.Special;
                         UInt32 l_maskValue = 0;
                         UInt32 l_expectedValue = 0;
-                        bool l_werrning = false;
+                        bool l_warning = false;
                         bool l_currentGtsTimeWC = false;
 
                         while (l_continue && ((l_wordNb < m_nbWordToRead) || (m_nbWordToRead == 0)) && !m_abort)
@@ -820,14 +820,14 @@ namespace DordeRa.LibScripting
                                         }
                                         else
                                         {
-                                            if (l_numberOfErrors < 500)
+                                            if (l_numberOfErrors < NB_ERRORS_MAX_IN_FILE)
                                             {
                                                 l_fileResult.WriteLine($"Error {l_numberOfErrors}:Expected WordId [{l_dataExpected.ToString()}], read WordId [{l_wordTypeRead.ToString()}] at word {l_wordNb}");
                                             }
                                             l_numberOfErrors++;
                                         }
                                     }
-                                    else if(l_werrning && ((l_data & l_maskValue) != l_expectedValue))
+                                    else if(l_warning && ((l_data & l_maskValue) != l_expectedValue))
                                     {
                                         if((l_wordNb < 100)|(l_wordNb > l_stopTime))
                                         {
@@ -836,7 +836,7 @@ namespace DordeRa.LibScripting
                                         }
                                         else
                                         {
-                                            if (l_numberOfErrors < 500)
+                                            if (l_numberOfErrors < NB_ERRORS_MAX_IN_FILE)
                                             {
                                                 l_fileResult.WriteLine($"Info {l_numberOfWarnings}: WordId [{l_dataExpected.ToString()}], expected masked value [{l_expectedValue.ToString()}], read word [{l_data.ToString()}], masked [{(l_data & l_maskValue).ToString()}] at word {l_wordNb}");
                                             }
@@ -844,7 +844,7 @@ namespace DordeRa.LibScripting
                                         }
                                     }
                                     l_dataError = false;
-                                    l_werrning = false;
+                                    l_warning = false;
                                 }
                                 switch (l_wordId)
                                 {
@@ -864,7 +864,7 @@ namespace DordeRa.LibScripting
                                                     }
                                                     else
                                                     {
-                                                        if (l_numberOfErrors < 500)
+                                                        if (l_numberOfErrors < NB_ERRORS_MAX_IN_FILE)
                                                         {
                                                             l_fileResult.WriteLine($"Error {l_numberOfErrors}:Gate Trailer not found for Gate Header Tag[{l_gateIdPrev}], read Gate Header Tag[{l_number}] at word {l_wordNb}");
                                                         }
@@ -884,7 +884,7 @@ namespace DordeRa.LibScripting
                                                         }
                                                         else
                                                         {
-                                                            if (l_numberOfErrors < 500)
+                                                            if (l_numberOfErrors < NB_ERRORS_MAX_IN_FILE)
                                                             {
                                                                 l_fileResult.WriteLine($"Error {l_numberOfErrors}:Gate Header Number is not equal to previous Header Number + 1, read Number[{l_number}] for previous Number[{l_gateIdPrev}] at word {l_wordNb}");
                                                             }
@@ -903,7 +903,7 @@ namespace DordeRa.LibScripting
 
                                                 l_dataError = true;
                                                 l_dataExpected = WordId.GateHeader;
-                                                l_werrning = true;
+                                                l_warning = true;
                                                 l_maskValue = 0x00080000;
                                                 l_expectedValue = l_maskValue;
                                             }
@@ -931,7 +931,7 @@ namespace DordeRa.LibScripting
                                                     }
                                                     else
                                                     {
-                                                        if (l_numberOfErrors < 500)
+                                                        if (l_numberOfErrors < NB_ERRORS_MAX_IN_FILE)
                                                         {
                                                             l_fileResult.WriteLine($"Error {l_numberOfErrors}:GTS Trailer not found for GTS Header Tag[{l_gtsIdPrev}], read GTS Header Tag[{l_number}] at word {l_wordNb}");
                                                         }
@@ -953,7 +953,7 @@ namespace DordeRa.LibScripting
                                                             }
                                                             else
                                                             {
-                                                                if (l_numberOfErrors < 500)
+                                                                if (l_numberOfErrors < NB_ERRORS_MAX_IN_FILE)
                                                                 {
                                                                     l_fileResult.WriteLine($"Error {l_numberOfErrors}:GTS Header Tag is not equal to previous Header Tag + 1, read Tag[{l_number}] for previous Tag[{l_gtsIdPrev}] at word {l_wordNb}");
                                                                 }
@@ -989,7 +989,7 @@ namespace DordeRa.LibScripting
                                                     }
                                                     else
                                                     {
-                                                        if (l_numberOfErrors < 500)
+                                                        if (l_numberOfErrors < NB_ERRORS_MAX_IN_FILE)
                                                         {
                                                             l_fileResult.WriteLine($"Error {l_numberOfErrors}:GTS Trailer Tag differs from Header Tag[{l_gtsIdPrev}], read Tag[{l_number}] at word read {l_wordNb}");
                                                         }
@@ -1033,7 +1033,7 @@ namespace DordeRa.LibScripting
                                                     }
                                                     else if(l_timePrev == -1)
                                                     {
-                                                        if(l_numberOfWarnings < 500)
+                                                        if(l_numberOfWarnings < NB_ERRORS_MAX_IN_FILE)
                                                         {
                                                             l_fileResult.WriteLine($"Warning {l_numberOfWarnings}:GTS time [{l_number}] differs from previous time [{l_timePrev}]+1, read Tag[{l_gtsIdPrev}] at word read {l_wordNb}");
                                                         }
@@ -1042,7 +1042,7 @@ namespace DordeRa.LibScripting
                                                     }
                                                     else
                                                     {
-                                                        if (l_numberOfErrors < 500)
+                                                        if (l_numberOfErrors < NB_ERRORS_MAX_IN_FILE)
                                                         {
                                                             l_fileResult.WriteLine($"Error {l_numberOfErrors}:GTS time [{l_number}] differs from previous time [{l_timePrev}]+1, read Tag[{l_gtsIdPrev}] at word read {l_wordNb}" );
                                                         }
@@ -1073,7 +1073,7 @@ namespace DordeRa.LibScripting
                                                     }
                                                     else
                                                     {
-                                                        if (l_numberOfErrors < 500)
+                                                        if (l_numberOfErrors < NB_ERRORS_MAX_IN_FILE)
                                                         {
                                                             l_fileResult.WriteLine($"Error {l_numberOfErrors}:Gate Trailer Number differs from Header Number[{l_gateIdPrev}], read Number[{l_number}] at word read {l_wordNb}");
                                                         }
@@ -1108,7 +1108,7 @@ namespace DordeRa.LibScripting
                                             default:
                                                 if ((l_word & 0xFFFF) > 0)
                                                 {
-                                                    if(l_numberOfErrors < 500)
+                                                    if(l_numberOfErrors < NB_ERRORS_MAX_IN_FILE)
                                                     {
                                                         if ((l_word & 0x1) > 0) { l_fileResult.WriteLine($"Error {l_numberOfErrors}:EXT CLK ERROR detected at word read {l_wordNb}"); } // Bit 0 : Ext Clk
                                                         if ((l_word & 0x2) > 0) { l_fileResult.WriteLine($"Error {l_numberOfErrors}:SYNC DECODER ERROR detected at word read {l_wordNb}"); } // Bit 1 : Sync Decoder
@@ -1149,7 +1149,7 @@ namespace DordeRa.LibScripting
 
                         if ((l_numberOfErrors >0)|(l_numberOfWarnings > 0))
                         {
-                            if(l_numberOfErrors >= 500)
+                            if(l_numberOfErrors >= NB_ERRORS_MAX_IN_FILE)
                             {
                                 l_fileResult.WriteLine($"{l_numberOfErrors} errors detected, stopped writing details at {NB_ERRORS_MAX_IN_FILE} errors");
                             }
@@ -1403,7 +1403,7 @@ namespace DordeRa.LibScripting
                             UInt32 l_data = l_reader.ReadUInt32();
                             if (decodeAmplitudeHisto(l_data, AmplitudeIdSelected, HistogramData))
                             {
-                                HistogramData.BinErrors[HistogramData.NbChannels][5]++; // Chennel error, one more channel
+                                HistogramData.BinErrors[HistogramData.NbChannels][(int)BinErrorType.OUT_OF_RANGE_CHANNEL]++; // Channel error, one more channel
                                 if (BinErrorDesc.Count < NB_BIN_ERRORS_MAX)
                                 {
                                     BinErrorDesc.Add($"{l_wordNb};0x{l_data:X}");
@@ -1602,10 +1602,10 @@ namespace DordeRa.LibScripting
 
                     UInt16 l_csTimeCurrent = 0;
                     UInt16 l_csTimePrevious = 0;
-                    byte l_csTagPrevious = 0;
                     byte l_csHitPrevious = 0;
-                    byte l_csTagCurrent = 0;
+                    byte l_csTagPrevious = 0;
                     byte l_csHitCurrent = 0;
+                    byte l_csTagCurrent = 0;
                     bool l_noFall = false;
 
                     if (EdgeTypeSelected == EdgeType.TimeDiff)
@@ -1631,12 +1631,12 @@ namespace DordeRa.LibScripting
                                     if ((((l_data) >> 14) & l_mask) == (UInt32)EdgeTypeSelected)
                                     {
                                         l_mask = 0xFF;
-                                        byte l_csChip = (byte)((l_data >> 20) & l_mask);
+                                        byte l_csChannel = (byte)((l_data >> 20) & l_mask);
 
                                         l_mask = 0x1FFF;
                                         l_csTimeCurrent = (UInt16)(l_data & l_mask);
-                                        HistogramData.Data[l_csChip][l_csTimeCurrent]++;
-                                        HistogramData.NbBinEvents[l_csChip]++;
+                                        HistogramData.Data[l_csChannel][l_csTimeCurrent]++;
+                                        HistogramData.NbBinEvents[l_csChannel]++;
                                     }
                                 }
                                 else // Time difference
@@ -1645,16 +1645,16 @@ namespace DordeRa.LibScripting
                                     if ((((l_data) >> 14) & l_mask) == (UInt32)EdgeType.RisingEdge)
                                     {
                                         l_mask = 0xFF;
-                                        byte l_csChip = (byte)((l_data >> 20) & l_mask);
+                                        byte l_csChannel = (byte)((l_data >> 20) & l_mask);
 
                                         l_mask = 0x1FFF;
                                         l_csTimeCurrent = (UInt16)(l_data & l_mask);
 
                                         l_mask = 0x3;
-                                        l_csHitCurrent = (byte)((l_data >> 15) & l_mask);
+                                        l_csTagCurrent = (byte)((l_data >> 15) & l_mask);
 
                                         l_mask = 0x7;
-                                        l_csTagCurrent = (byte)((l_data >> 17) & l_mask);
+                                        l_csHitCurrent = (byte)((l_data >> 17) & l_mask);
 
                                         if (!l_noFall)
                                         {
@@ -1662,22 +1662,22 @@ namespace DordeRa.LibScripting
                                         }
                                         else
                                         {
-                                            HistogramData.BinErrors[l_csChip][(int)BinErrorType.RISING_AFTER_RISING]++;
+                                            HistogramData.BinErrors[l_csChannel][(int)BinErrorType.RISING_AFTER_RISING]++;
                                             if (BinErrorDesc.Count < NB_BIN_ERRORS_MAX)
                                             {
                                                 BinErrorDesc.Add($"Previous Val-2{l_fillPreviousVal[1]}");
                                                 BinErrorDesc.Add($"Previous Val-1{l_fillPreviousVal[0]}");
                                                 // Binning 
-                                                BinErrorDesc.Add($"Rising After Rising{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChip}{m_csvSeparator}RISING{m_csvSeparator}{l_csHitCurrent}{m_csvSeparator}{l_csTagCurrent}{m_csvSeparator}{l_csTimeCurrent}");
+                                                BinErrorDesc.Add($"Rising After Rising{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChannel}{m_csvSeparator}RISING{m_csvSeparator}{l_csTagCurrent}{m_csvSeparator}{l_csHitCurrent}{m_csvSeparator}{l_csTimeCurrent}");
                                             }
                                         }
                                         l_fillPreviousVal[1] = l_fillPreviousVal[0];
-                                        l_fillPreviousVal[0] = $"{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChip}{m_csvSeparator}RISING{m_csvSeparator}{l_csHitCurrent}{m_csvSeparator}{l_csTagCurrent}{m_csvSeparator}{l_csTimeCurrent}";
+                                        l_fillPreviousVal[0] = $"{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChannel}{m_csvSeparator}RISING{m_csvSeparator}{l_csTagCurrent}{m_csvSeparator}{l_csHitCurrent}{m_csvSeparator}{l_csTimeCurrent}";
                                     }
                                     else // Falling Edge detected
                                     {
                                         l_mask = 0xFF;
-                                        byte l_csChip = (byte)((l_data >> 20) & l_mask);
+                                        byte l_csChannel = (byte)((l_data >> 20) & l_mask);
 
                                         if (l_noFall)
                                         {
@@ -1685,104 +1685,104 @@ namespace DordeRa.LibScripting
                                             l_csTimePrevious = (UInt16)(l_data & l_mask);
 
                                             l_mask = 0x3;
-                                            l_csHitPrevious = (byte)((l_data >> 15) & l_mask);
+                                            l_csTagPrevious = (byte)((l_data >> 15) & l_mask);
 
                                             l_mask = 0x7;
-                                            l_csTagPrevious = (byte)((l_data >> 17) & l_mask);
+                                            l_csHitPrevious = (byte)((l_data >> 17) & l_mask);
 
                                             // Test order
                                             // Counter
-                                            if (l_csHitPrevious == ((l_csHitCurrent + 1) & 0x3))
+                                            if (l_csTagPrevious == ((l_csTagCurrent + 1) & 0x3))
                                             {
-                                                if (l_csTagPrevious == l_csTagCurrent)
+                                                if (l_csHitPrevious == l_csHitCurrent)
                                                 {
-                                                    int l_csTimeElapsed = (int)l_csTimePrevious + (int)TimeGtsOverflowPeriod - (int)l_csTimeCurrent;
+                                                    int l_csTimeElapsed = l_csTimePrevious + TimeGtsOverflowPeriod - l_csTimeCurrent;
                                                     if ((l_csTimeElapsed >= 0) && ((l_csTimePrevious < HistogramData.NbBins)))
                                                     {
-                                                        HistogramData.Data[l_csChip][l_csTimeElapsed]++;
-                                                        HistogramData.NbBinEvents[l_csChip]+= 1;
+                                                        HistogramData.Data[l_csChannel][l_csTimeElapsed]++;
+                                                        HistogramData.NbBinEvents[l_csChannel]+= 1;
                                                     }
                                                     else
                                                     {
-                                                        HistogramData.BinErrors[l_csChip][(int)BinErrorType.OUT_OF_RANGE_BINING_INDEX] += 1;
+                                                        HistogramData.BinErrors[l_csChannel][(int)BinErrorType.OUT_OF_RANGE_BINING_INDEX] += 1;
                                                         if (BinErrorDesc.Count < NB_BIN_ERRORS_MAX)
                                                         {
                                                             BinErrorDesc.Add($"Previous Val-2{l_fillPreviousVal[1]}");
                                                             BinErrorDesc.Add($"Previous Val-1{l_fillPreviousVal[0]}");
                                                             // Binning Range  
-                                                            BinErrorDesc.Add($"Bin error{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChip}{m_csvSeparator}FALLING{m_csvSeparator}{l_csHitPrevious}{m_csvSeparator}{l_csTagPrevious}{m_csvSeparator}{l_csTimePrevious}");
+                                                            BinErrorDesc.Add($"Bin error{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChannel}{m_csvSeparator}FALLING{m_csvSeparator}{l_csTagPrevious}{m_csvSeparator}{l_csHitPrevious}{m_csvSeparator}{l_csTimePrevious}");
                                                         }
                                                     }
 
                                                 }
                                                 else
                                                 {
-                                                    HistogramData.BinErrors[l_csChip][(int)BinErrorType.WRONG_HIT_ID] += 1;
+                                                    HistogramData.BinErrors[l_csChannel][(int)BinErrorType.WRONG_HIT_ID] += 1;
                                                     if (BinErrorDesc.Count < NB_BIN_ERRORS_MAX)
                                                     {
                                                         BinErrorDesc.Add($"Previous Val-2{l_fillPreviousVal[1]}");
                                                         BinErrorDesc.Add($"Previous Val-1{l_fillPreviousVal[0]}");
-                                                        BinErrorDesc.Add($"Hit ID error{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChip}{m_csvSeparator}FALLING{m_csvSeparator}{l_csHitPrevious}{m_csvSeparator}{l_csTagPrevious}{m_csvSeparator}{l_csTimePrevious}");
+                                                        BinErrorDesc.Add($"Hit ID error{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChannel}{m_csvSeparator}FALLING{m_csvSeparator}{l_csTagPrevious}{m_csvSeparator}{l_csHitPrevious}{m_csvSeparator}{l_csTimePrevious}");
                                                     }
                                                 }
                                             }
-                                            else if (l_csHitPrevious == l_csHitCurrent)
+                                            else if (l_csTagPrevious == l_csTagCurrent)
                                             {
-                                                if (l_csTagPrevious == l_csTagCurrent)
+                                                if (l_csHitPrevious == l_csHitCurrent)
                                                 {
-                                                    int l_csTimeDiff = (int)l_csTimePrevious - (int)l_csTimeCurrent;
+                                                    int l_csTimeDiff = l_csTimePrevious - l_csTimeCurrent;
                                                     if ((l_csTimeDiff >= 0) && ((l_csTimePrevious < HistogramData.NbBins)))
                                                     {
-                                                        HistogramData.Data[l_csChip][l_csTimeDiff]++;
-                                                        HistogramData.NbBinEvents[l_csChip] += 1;
+                                                        HistogramData.Data[l_csChannel][l_csTimeDiff]++;
+                                                        HistogramData.NbBinEvents[l_csChannel] += 1;
                                                     }
                                                     else
                                                     {
-                                                        HistogramData.BinErrors[l_csChip][(int)BinErrorType.OUT_OF_RANGE_BINING_INDEX] += 1;
+                                                        HistogramData.BinErrors[l_csChannel][(int)BinErrorType.OUT_OF_RANGE_BINING_INDEX] += 1;
                                                         if (BinErrorDesc.Count < NB_BIN_ERRORS_MAX)
                                                         {
                                                             BinErrorDesc.Add($"Previous Val-2{l_fillPreviousVal[1]}");
                                                             BinErrorDesc.Add($"Previous Val-1{l_fillPreviousVal[0]}");
                                                             // Binning Range
-                                                            BinErrorDesc.Add($"Bin error{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChip}{m_csvSeparator}FALLING{m_csvSeparator}{l_csHitPrevious}{m_csvSeparator}{l_csTagPrevious}{m_csvSeparator}{l_csTimePrevious}");
+                                                            BinErrorDesc.Add($"Bin error{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChannel}{m_csvSeparator}FALLING{m_csvSeparator}{l_csTagPrevious}{m_csvSeparator}{l_csHitPrevious}{m_csvSeparator}{l_csTimePrevious}");
                                                         }
                                                     }
                                                 }
                                                 else
                                                 {
-                                                    HistogramData.BinErrors[l_csChip][(int)BinErrorType.WRONG_HIT_ID] += 1;
+                                                    HistogramData.BinErrors[l_csChannel][(int)BinErrorType.WRONG_HIT_ID] += 1;
                                                     if (BinErrorDesc.Count < NB_BIN_ERRORS_MAX)
                                                     {
                                                         BinErrorDesc.Add($"Previous Val-2{l_fillPreviousVal[1]}");
                                                         BinErrorDesc.Add($"Previous Val-1{l_fillPreviousVal[0]}");
-                                                        BinErrorDesc.Add($"Hit ID error{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChip}{m_csvSeparator}FALLING{m_csvSeparator}{l_csHitPrevious}{m_csvSeparator}{l_csTagPrevious}{m_csvSeparator}{l_csTimePrevious}");
+                                                        BinErrorDesc.Add($"Hit ID error{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChannel}{m_csvSeparator}FALLING{m_csvSeparator}{l_csTagPrevious}{m_csvSeparator}{l_csHitPrevious}{m_csvSeparator}{l_csTimePrevious}");
                                                     }
                                                 }
                                             }
                                             else // Wrong Tag ID
                                             {
-                                                HistogramData.BinErrors[l_csChip][(int)BinErrorType.WRONG_TAG_ID]++;
+                                                HistogramData.BinErrors[l_csChannel][(int)BinErrorType.WRONG_TAG_ID]++;
                                                 if (BinErrorDesc.Count < NB_BIN_ERRORS_MAX)
                                                 {
                                                     BinErrorDesc.Add($"Previous Val-2{l_fillPreviousVal[1]}");
                                                     BinErrorDesc.Add($"Previous Val-1{l_fillPreviousVal[0]}");
-                                                    BinErrorDesc.Add($"Tag ID error{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChip}{m_csvSeparator}FALLING{m_csvSeparator}{l_csHitPrevious}{m_csvSeparator}{l_csTagPrevious}{m_csvSeparator}{l_csTimePrevious}");
+                                                    BinErrorDesc.Add($"Tag ID error{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChannel}{m_csvSeparator}FALLING{m_csvSeparator}{l_csTagPrevious}{m_csvSeparator}{l_csHitPrevious}{m_csvSeparator}{l_csTimePrevious}");
                                                 }
                                             }
                                             l_noFall = false;
                                         }
                                         else // Falling after falling
                                         {
-                                            HistogramData.BinErrors[l_csChip][(int)BinErrorType.FALLING_AFTER_FALLING]++;
+                                            HistogramData.BinErrors[l_csChannel][(int)BinErrorType.FALLING_AFTER_FALLING]++;
                                             if (BinErrorDesc.Count < NB_BIN_ERRORS_MAX)
                                             {
                                                 BinErrorDesc.Add($"Previous Val-2{l_fillPreviousVal[1]}");
                                                 BinErrorDesc.Add($"Previous Val-1{l_fillPreviousVal[0]}");
-                                                BinErrorDesc.Add($"Falling After falling{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChip}{m_csvSeparator}FALLING{m_csvSeparator}{l_csHitCurrent}{m_csvSeparator}{l_csTagCurrent}{m_csvSeparator}{l_csTimePrevious}");
+                                                BinErrorDesc.Add($"Falling After falling{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChannel}{m_csvSeparator}FALLING{m_csvSeparator}{l_csTagCurrent}{m_csvSeparator}{l_csHitCurrent}{m_csvSeparator}{l_csTimePrevious}");
                                             }
                                         }
                                         l_fillPreviousVal[1] = l_fillPreviousVal[0];
-                                        l_fillPreviousVal[0] = $"{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChip}{m_csvSeparator}FALLING{m_csvSeparator}{l_csHitPrevious}{m_csvSeparator}{l_csTagPrevious}{m_csvSeparator}{l_csTimePrevious}";
+                                        l_fillPreviousVal[0] = $"{m_csvSeparator}{l_wordNb:D}{m_csvSeparator}0x{l_data:X}{m_csvSeparator}{l_csChannel}{m_csvSeparator}FALLING{m_csvSeparator}{l_csTagPrevious}{m_csvSeparator}{l_csHitPrevious}{m_csvSeparator}{l_csTimePrevious}";
                                     }
                                 }
                             }
