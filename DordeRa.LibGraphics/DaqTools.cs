@@ -9,7 +9,7 @@ namespace DordeRa.LibGraphics
 {
     internal static class DaqTools
     {
-        private static DaqProcess m_daqToCsv;
+        private static DaqProcess m_daqProcess;
 
         public static DaqMonitoring Monitor { get; private set; }
         public static MainThread MainThreadHandle;
@@ -30,7 +30,7 @@ namespace DordeRa.LibGraphics
 
         public static void Abort() 
         {
-            m_daqToCsv?.Abort();
+            m_daqProcess?.Abort();
         }
 
         public static void DaqToPlotAmplitudeHistogram(string x_file, ChannelsSelection x_channels, DaqProcess.AmplitudeId x_amplitudeId, bool x_asynchronous = true, bool x_dontCheckExtension = false, ulong x_nbWordToRead = 0)
@@ -48,7 +48,7 @@ namespace DordeRa.LibGraphics
                     return;
                 }
 
-                m_daqToCsv = new DaqProcess(LibDaqTools.NB_CHANNELS, false, LibDaqTools.CsvSeparator, 4000, false);
+                m_daqProcess = new DaqProcess(LibDaqTools.NB_CHANNELS, false, LibDaqTools.CsvSeparator, DaqProcess.TIME_GTS_OVERFLOW_PERIOD, false);
                 string l_dataFile;
                 if (!x_channels.MultiChannel)
                 {
@@ -58,8 +58,8 @@ namespace DordeRa.LibGraphics
                 {
                     l_dataFile = string.Format("{0}.{1}.ALL.csv", Path.ChangeExtension(x_file, ".AmplHisto"), x_amplitudeId);
                 }
-                m_daqToCsv.DataOnly = true;
-                m_daqToCsv.startDaqToAmplitudeHisto(x_file, l_dataFile, handleEndMenuDaqToPlotHisto, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
+                m_daqProcess.DataOnly = true;
+                m_daqProcess.startDaqToAmplitudeHisto(x_file, l_dataFile, handleEndMenuDaqToPlotHisto, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
             });
         }
 
@@ -78,7 +78,7 @@ namespace DordeRa.LibGraphics
                     return;
                 }
 
-                m_daqToCsv = new DaqProcess(x_amplitudeId == DaqProcess.AmplitudeId.Housekeeping ? (ushort)32 : LibDaqTools.NB_CHANNELS, LibDaqTools.FEBv2, LibDaqTools.CsvSeparator, 4000, true);
+                m_daqProcess = new DaqProcess(x_amplitudeId == DaqProcess.AmplitudeId.Housekeeping ? (ushort)HouseKeeping.HouseKeepingChannel.NB_CHANNELS : LibDaqTools.NB_CHANNELS, LibDaqTools.FEBv2, LibDaqTools.CsvSeparator, DaqProcess.TIME_GTS_OVERFLOW_PERIOD, true);
                 string l_dataFile;
                 if (!x_channels.MultiChannel)
                 {
@@ -88,8 +88,8 @@ namespace DordeRa.LibGraphics
                 {
                     l_dataFile = string.Format("{0}.{1}.ALL.csv", Path.ChangeExtension(x_file, ".AmplHisto"), x_amplitudeId);
                 }
-                m_daqToCsv.DataOnly = true;
-                m_daqToCsv.startDaqToAmplitude(x_file, l_dataFile, handleEndMenuDaqToPlot, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
+                m_daqProcess.DataOnly = true;
+                m_daqProcess.startDaqToAmplitude(x_file, l_dataFile, handleEndMenuDaqToPlot, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
             });
         }
 
@@ -115,7 +115,7 @@ namespace DordeRa.LibGraphics
                     return;
                 }
 
-                m_daqToCsv = new DaqProcess(LibDaqTools.NB_CHANNELS, false, LibDaqTools.CsvSeparator, LibDaqTools.TimeOverflowPeriod, false);
+                m_daqProcess = new DaqProcess(LibDaqTools.NB_CHANNELS, false, LibDaqTools.CsvSeparator, LibDaqTools.TimeOverflowPeriod, false);
                 string l_dataFile;
                 if (!x_channels.MultiChannel)
                 {
@@ -125,8 +125,8 @@ namespace DordeRa.LibGraphics
                 {
                     l_dataFile = string.Format("{0}.{1}.ALL.csv", Path.ChangeExtension(x_file, ".TimeHisto"), x_edgeType);
                 }
-                m_daqToCsv.DataOnly = true;
-                m_daqToCsv.startDaqToTimeHisto(x_file, l_dataFile, handleEndMenuDaqToPlotHisto, x_edgeType, x_channels, x_nbWordToRead, true);
+                m_daqProcess.DataOnly = true;
+                m_daqProcess.startDaqToTimeHisto(x_file, l_dataFile, handleEndMenuDaqToPlotHisto, x_edgeType, x_channels, x_nbWordToRead, true);
             });
         }
 
@@ -134,12 +134,12 @@ namespace DordeRa.LibGraphics
         {
             if (x_message == "")
             {
-                var l_plot = new AmplHistoPlot(m_daqToCsv.SelectedChannels, m_daqToCsv.HistogramData, false);
+                var l_plot = new AmplHistoPlot(m_daqProcess.SelectedChannels, m_daqProcess.HistogramData, false);
                 l_plot.autoscaleX();
                 l_plot.autoscaleY();
-                l_plot.FileName = m_daqToCsv.FilenameIn;
-                l_plot.PlotType = m_daqToCsv.AmplitudeIdSelected.ToString();
-                var l_error = m_daqToCsv.writeErrors(out var l_errors);
+                l_plot.FileName = m_daqProcess.FilenameIn;
+                l_plot.PlotType = m_daqProcess.AmplitudeIdSelected.ToString();
+                var l_error = m_daqProcess.writeErrors(out var l_errors);
                 if (l_error == null)
                 {
                     l_plot.Errors = l_errors;
@@ -172,7 +172,7 @@ namespace DordeRa.LibGraphics
                 LibDaqTools.UserInput.Show("Processing info(s): " + x_message, x_title);
             }
 
-            m_daqToCsv = null;
+            m_daqProcess = null;
             ConversionFinished?.Invoke(x_message);
         }
 
@@ -180,19 +180,19 @@ namespace DordeRa.LibGraphics
         {
             if (x_message == "")
             {
-                var l_plot = new AmplPlot(m_daqToCsv.SelectedChannels, m_daqToCsv.PlotData, false);
+                var l_plot = new AmplPlot(m_daqProcess.SelectedChannels, m_daqProcess.PlotData, false);
                 l_plot.autoscaleX();
                 l_plot.autoscaleY();
-                l_plot.FileName = m_daqToCsv.FilenameIn;
-                if (m_daqToCsv.AmplitudeIdSelected != DaqProcess.AmplitudeId.None)
+                l_plot.FileName = m_daqProcess.FilenameIn;
+                if (m_daqProcess.AmplitudeIdSelected != DaqProcess.AmplitudeId.None)
                 {
-                    l_plot.PlotType = m_daqToCsv.AmplitudeIdSelected.ToString();
+                    l_plot.PlotType = m_daqProcess.AmplitudeIdSelected.ToString();
                 }
                 else
                 {
-                    l_plot.PlotType = m_daqToCsv.EdgeTypeSelected.ToString();
+                    l_plot.PlotType = m_daqProcess.EdgeTypeSelected.ToString();
                 }
-                var l_error = m_daqToCsv.writeErrors(out var _);
+                var l_error = m_daqProcess.writeErrors(out var _);
                 if (l_error == null)
                 {
                     MainThreadHandle.RunOnMainThread(() => PlotWindow = new PlotWindow(l_plot, LibDaqTools.UserInput, message: x_message, colors: Colors), false);
@@ -220,7 +220,7 @@ namespace DordeRa.LibGraphics
                 LibDaqTools.UserInput.Show("Processing info(s): " + x_message, x_title);
             }
 
-            m_daqToCsv = null;
+            m_daqProcess = null;
             ConversionFinished?.Invoke(x_message);
         }
         
@@ -233,7 +233,7 @@ namespace DordeRa.LibGraphics
             }
             m_monitoringOn = true;
 
-            var l_histoData = new HistogramData(LibDaqTools.NB_CHANNELS, 4096, 6);
+            var l_histoData = new HistogramData(LibDaqTools.NB_CHANNELS, DaqProcess.HISTO_BIN_NB, (int)DaqProcess.BinErrorType.NB);
             AmplHistoPlot l_plot = new AmplHistoPlot(x_channels, l_histoData, true);
             l_histoData = null;
             l_plot.setDefaultXscale();

@@ -8,7 +8,7 @@ namespace DordeRa.LibScripting
     {
         public static ushort NB_CHANNELS = 256;
 
-        private static DaqProcess m_daqToCsv;
+        private static DaqProcess m_daqProcess;
 
         public static UserInput UserInput;
 
@@ -16,14 +16,14 @@ namespace DordeRa.LibScripting
 
         public static void Abort()
         {
-           m_daqToCsv?.Abort();
+           m_daqProcess?.Abort();
         }
 
-        public static double ProgressValue => m_daqToCsv?.ProgressValue ?? 0;
+        public static double ProgressValue => m_daqProcess?.ProgressValue ?? 0;
         public static string CsvSeparator { get; set; }
         public static bool FEBv2 { get; set; }
 
-        static ushort m_timeOverflowPeriod = 4000;
+        static ushort m_timeOverflowPeriod = DaqProcess.TIME_GTS_OVERFLOW_PERIOD;
         public static ushort TimeOverflowPeriod
         {
             get =>m_timeOverflowPeriod;
@@ -64,9 +64,9 @@ namespace DordeRa.LibScripting
                             return;
                         }
 
-                m_daqToCsv = new DaqProcess(NB_CHANNELS, false, CsvSeparator, 4000, false);
+                m_daqProcess = new DaqProcess(NB_CHANNELS, false, CsvSeparator, DaqProcess.TIME_GTS_OVERFLOW_PERIOD, false);
 
-                m_daqToCsv.startDaqToCsv(x_filename, Path.ChangeExtension(x_filename, ".csv"),
+                m_daqProcess.startDaqToCsv(x_filename, Path.ChangeExtension(x_filename, ".csv"),
                     handleEndMenuDaqTo,
                     x_nbWordToRead, x_startingWordToRead, x_asynchronous);
             });
@@ -104,17 +104,17 @@ namespace DordeRa.LibScripting
                             ConversionFinished?.Invoke("");
                             return;
                         }
-                m_daqToCsv = new DaqProcess(NB_CHANNELS, false, CsvSeparator, 4000, false);
+                m_daqProcess = new DaqProcess(NB_CHANNELS, false, CsvSeparator, DaqProcess.TIME_GTS_OVERFLOW_PERIOD, false);
 
                 try
                 {
-                    m_daqToCsv.startGtsAndGateCheck(x_filename, x_filename,
+                    m_daqProcess.startGtsAndGateCheck(x_filename, x_filename,
                         handleEndMenuDaqTo,
                         x_nbWordToRead, x_asynchronous, x_gtsCheck, x_gateCheck, x_continuousGts, x_checkGtsTime,x_gtsTimeWaiver);
                 }
                 catch (IndexOutOfRangeException e)
                 {
-                    m_daqToCsv = null;
+                    m_daqProcess = null;
                     UserInput.Show("Error while invoking GtsAndGateCheck : " + e.Message, "GTS/Gate check", MessageSeverity.Error);
                     ConversionFinished?.Invoke("");
                     return;
@@ -143,7 +143,7 @@ namespace DordeRa.LibScripting
                     return;
                 }
 
-                m_daqToCsv = new DaqProcess(NB_CHANNELS, false, CsvSeparator, 4000, false);
+                m_daqProcess = new DaqProcess(NB_CHANNELS, false, CsvSeparator, DaqProcess.TIME_GTS_OVERFLOW_PERIOD, false);
 
                 string filename;
                 if (!x_channels.MultiChannel)
@@ -151,7 +151,7 @@ namespace DordeRa.LibScripting
                 else
                     filename = $"{Path.ChangeExtension(x_file, ".AmplHisto")}.{x_amplitudeId}.ALL.csv";
 
-                m_daqToCsv.startDaqToAmplitudeHisto(x_file, filename, handleEndMenuDaqTo, x_amplitudeId, x_channels,
+                m_daqProcess.startDaqToAmplitudeHisto(x_file, filename, handleEndMenuDaqTo, x_amplitudeId, x_channels,
                     x_nbWordToRead, x_asynchronous);
             });
         }
@@ -193,7 +193,7 @@ namespace DordeRa.LibScripting
                     return;
                 }
 
-                m_daqToCsv = new DaqProcess(NB_CHANNELS, false, CsvSeparator, m_timeOverflowPeriod, false);
+                m_daqProcess = new DaqProcess(NB_CHANNELS, false, CsvSeparator, m_timeOverflowPeriod, false);
 
                 string filename;
                 if (!x_channels.MultiChannel)
@@ -201,7 +201,7 @@ namespace DordeRa.LibScripting
                 else
                     filename = $"{Path.ChangeExtension(x_file, ".TimeHisto")}.{x_edgeType}.ALL.csv";
 
-                m_daqToCsv.startDaqToTimeHisto(x_file, filename, handleEndMenuDaqTo, x_edgeType, x_channels,
+                m_daqProcess.startDaqToTimeHisto(x_file, filename, handleEndMenuDaqTo, x_edgeType, x_channels,
                     x_nbWordToRead, x_asynchronous);
             });
         }
@@ -210,7 +210,7 @@ namespace DordeRa.LibScripting
         {
             if (x_message == "")
             {
-                string result = m_daqToCsv.writeErrors(out var anyErrors);
+                string result = m_daqProcess.writeErrors(out var anyErrors);
                 if (result == null)
                 {
                     if (anyErrors)
@@ -248,13 +248,13 @@ namespace DordeRa.LibScripting
                 }
             }
 
-            m_daqToCsv = null;
+            m_daqProcess = null;
             ConversionFinished?.Invoke(x_message);
         }
 
         public static void CheckAndRun(Action x_action)
         {
-            if (m_daqToCsv != null)
+            if (m_daqProcess != null)
             {
                 UserInput.Show("There can be only one CSV conversion at a time", "DAQ processing error",
                     MessageSeverity.Error);
@@ -267,7 +267,7 @@ namespace DordeRa.LibScripting
             }
             catch (Exception e)
             {
-                m_daqToCsv = null;
+                m_daqProcess = null;
                 UserInput.Show(e.Message, "DAQ processing error", MessageSeverity.Error);
                 ConversionFinished?.Invoke(e.Message);
             }
