@@ -29,9 +29,9 @@ namespace DordeRa.LibGraphics
             , Action x_lg
             , Action x_tdiff
             , Action x_hkb
-            , Action x_HGMmonitoring
+            , Action x_hgMonitoring
             , bool x_monitoring
-            , Action <bool> x_FEBv2
+            , Action <bool> x_onFebV2Changed
             )
         {
             #region Widget Creation
@@ -79,8 +79,8 @@ namespace DordeRa.LibGraphics
             btnAppPlotHKB.Clicked += delegate { x_hkb(); };
             btnAppPlotTDiff.Clicked += delegate { x_tdiff(); };
             if (x_monitoring)
-                btnHGMonitoring.Clicked += delegate { x_HGMmonitoring(); };
-            chkFEBv2.Clicked += delegate { x_FEBv2(chkFEBv2.Active); };
+                btnHGMonitoring.Clicked += delegate { x_hgMonitoring(); };
+            chkFEBv2.Clicked += delegate { x_onFebV2Changed(chkFEBv2.Active); };
             #endregion
         }
     }

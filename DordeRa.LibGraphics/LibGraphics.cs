@@ -34,12 +34,12 @@ namespace DordeRa.LibGraphics
         {
             m_link = x_guiApp.Link;
 
-            Action l_appTest = () =>
+            Action l_appDaqToPlotLG = () =>
             {
                 m_appMenu.ProcessDaqFileWithChannelSelection((x_file, x_ch) => DaqTools.DaqToPlotAmplitudeHistogram(x_file, x_ch, DaqProcess.AmplitudeId.CompareLG, true, true), x_guiApp.DaqFilename, true);
             };
 
-            Action l_appDaqToPlotTimeOver = () =>
+            Action l_appDaqToPlotHG = () =>
             {
                 m_appMenu.ProcessDaqFileWithChannelSelection((x_file, x_ch) => DaqTools.DaqToPlotAmplitudeHistogram(x_file, x_ch, DaqProcess.AmplitudeId.CompareHG, true, true), x_guiApp.DaqFilename, true);
             };
@@ -49,7 +49,7 @@ namespace DordeRa.LibGraphics
                 m_appMenu.ProcessDaqFileWithChannelSelection((x_file, x_ch) => DaqTools.DaqToPlotTimeHistogram(x_file, x_ch, DaqProcess.EdgeType.TimeDiff, true), x_guiApp.DaqFilename, true);
             };
 
-            Action l_appDaqToPlotAmplitude = () =>
+            Action l_appDaqToPlotHKB = () =>
             {
                 m_appMenu.ProcessDaqFileWithChannelSelection((x_file, x_ch) => DaqTools.DaqToPlotAmplitude(x_file, x_ch, DaqProcess.AmplitudeId.Housekeeping, true, true), x_guiApp.DaqFilename, true);
             };
@@ -59,12 +59,12 @@ namespace DordeRa.LibGraphics
                 m_appMenu.ProcessWithChannelSelection((x_file, x_ch) => DaqTools.startMonitoring(x_file, x_ch, DaqProcess.AmplitudeId.CompareHG, m_link.Writer, x_modal));
             };
 
-            Action<bool> l_feb_v2_change = (bool x_bool) =>
+            Action<bool> l_onFebV2Changed = (bool x_febV2) =>
             {
-                LibDaqTools.FEBv2 = x_bool;
+                LibDaqTools.FEBv2 = x_febV2;
             };
 
-            m_appBoardTab = new AppBoardTab(x_box, l_appDaqToPlotTimeOver, l_appTest, l_appDaqToPlotTimeDiff, l_appDaqToPlotAmplitude, () => l_appMonitoring(false), m_settings.LibSettings.BoardLibSettings.Readout.MonitoringQueue, x_FEBv2: l_feb_v2_change);
+            m_appBoardTab = new AppBoardTab(x_box, l_appDaqToPlotHG, l_appDaqToPlotLG, l_appDaqToPlotTimeDiff, l_appDaqToPlotHKB, () => l_appMonitoring(false), m_settings.LibSettings.BoardLibSettings.Readout.MonitoringQueue, x_onFebV2Changed: l_onFebV2Changed);
             m_appBoardTab.FEB_v2 = m_settings.AppSettings.Board.FEB_V2;
             m_link.OnFirmwareVersionGot += (x_version, x_warning) =>
             {
