@@ -48,7 +48,7 @@ namespace DordeRa.LibScripting
         };
 
         /**
-        * @brief Check DAQ integrity and extract data in text CSE format
+        * @brief Check DAQ integrity and extract data in text CSV format
         *
         * Read input FEE DAQ file, check FEE frame composition and alert user on any inconsistency.
         * FEE data are extracted in a CSV file for user analysis.
@@ -61,15 +61,15 @@ namespace DordeRa.LibScripting
             int l_iWarnings = 0;
 
             State l_eState = State.HEADER0;
-            UInt32[] l_tTriggerFlags = { 0, 0 };
-            UInt32[] l_tTimeFlags = { 0, 0 };
+            UInt32[] l_tTimeTriggerFlags = { 0, 0 };
+            UInt32[] l_tChargeTriggerFlags = { 0, 0 };
             UInt32[] l_tHitFlags = { 0, 0 };
             int[] l_tHitNb = { 0, 0 };
 
-            int l_iTriggerId = 0;
-            int l_iPrevTriggerId = 0;
+            int l_iAcqCnt = 0;
+            int l_iDataMode = 0;
+            int l_iDeadtime = 0;
             int l_iTimestamp = 0;
-            int l_iPrevTimestamp = 0;
             bool l_bPrev = false;
 
             x_msg = "";
@@ -118,10 +118,10 @@ namespace DordeRa.LibScripting
                 l_iNbWordToRead = x_nbWordToRead + x_startingWordToRead;
             }
 
-            bool exception = false;
-            while ((!exception) && ((l_iNbWordRead < l_iNbWordToRead) || (x_nbWordToRead == 0)))
+            bool l_bException = false;
+            while ((!l_bException) && ((l_iNbWordRead < l_iNbWordToRead) || (x_nbWordToRead == 0)))
             {
-                State nextState = l_eState;
+                State l_eNextState = l_eState;
                 try
                 {
                     UInt32 l_iData = l_oBinReader.ReadUInt32();
@@ -164,86 +164,86 @@ namespace DordeRa.LibScripting
                                 }
                                 else
                                 {
-                                    nextState = State.ERROR;
+                                    l_eNextState = State.ERROR;
                                     l_tCsvLine[(int)CsvColumns.Remark] = "Error: Wrong HEADER0[31..7], wait until next header 0";
-                                    l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Wrong HEADER0[31..7]", l_iNbWordRead, l_iData, l_iTriggerId));
+                                    l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Wrong HEADER0[31..7]", l_iNbWordRead, l_iData, l_iAcqCnt));
                                     break;
                                 }
                             }
-                            l_iPrevTriggerId = (byte)(l_iData & 7);
-                            l_tCsvLine[(int)CsvColumns.DataMode] = string.Format("0x{0:X1}", l_iPrevTriggerId);
+                            l_iDataMode = (byte)(l_iData & 7);
+                            l_tCsvLine[(int)CsvColumns.DataMode] = string.Format("0x{0:X1}", l_iDataMode);
 
-                            nextState = State.HEADER1;
+                            l_eNextState = State.HEADER1;
                             break;
 
                         case State.HEADER1:
                             l_tCsvLine[(int)CsvColumns.Type] = l_eState.ToString();
                             Int32 l_iVal = ((Int32)l_iData & 0xFFFF);
                             l_tCsvLine[(int)CsvColumns.AcquisitionCnt] = string.Format("{0}", l_iVal);
-                            if ((l_iVal != ((l_iTriggerId + 1) & 0xFFFF)) && l_bPrev)
+                            if ((l_iVal != ((l_iAcqCnt + 1) & 0xFFFF)) && l_bPrev)
                             {
                                 l_tCsvLine[(int)CsvColumns.Remark] = "Warning: ACQ counter ++";
-                                l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};HEADER1 ACQ counter++:Prev={3}, Current={4}", l_iNbWordRead, l_iData, l_iTriggerId, l_iTriggerId, l_iVal));
+                                l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};HEADER1 ACQ counter++:Prev={3}, Current={4}", l_iNbWordRead, l_iData, l_iAcqCnt, l_iAcqCnt, l_iVal));
                                 l_iWarnings++;
                             }
                             l_bPrev = true;
-                            l_iTriggerId = l_iVal;
+                            l_iAcqCnt = l_iVal;
                             l_iVal = ((Int32)l_iData >> 16) & 0xFFFF;
                             if (l_tCsvLine[(int)CsvColumns.Remark] != "") l_tCsvLine[(int)CsvColumns.Remark] += ", ";
-                            l_tCsvLine[(int)CsvColumns.Remark] += string.Format("Deatime inc: {0}", l_iVal - l_iTimestamp);
-                            l_iTimestamp = l_iVal;
-                            l_tCsvLine[(int)CsvColumns.Deadtime] = string.Format("{0}", l_iTimestamp);
-                            l_tCsvLine[(int)CsvColumns.Remark] += ", " + string.Format("Av. Deatime: {0:0.00}", ((float)l_iTimestamp / (float)l_iTriggerId));
-                            nextState = State.HEADER2;
+                            l_tCsvLine[(int)CsvColumns.Remark] += string.Format("Deatime inc: {0}", l_iVal - l_iDeadtime);
+                            l_iDeadtime = l_iVal;
+                            l_tCsvLine[(int)CsvColumns.Deadtime] = string.Format("{0}", l_iDeadtime);
+                            l_tCsvLine[(int)CsvColumns.Remark] += ", " + string.Format("Av. Deatime: {0:0.00}", ((float)l_iDeadtime / (float)l_iAcqCnt));
+                            l_eNextState = State.HEADER2;
                             break;
 
                         case State.HEADER2:
                             l_tCsvLine[(int)CsvColumns.Type] = l_eState.ToString();
                             if ((l_iData & 0xC0000000) != 0xC0000000)
                             {
-                                nextState = State.ERROR;
+                                l_eNextState = State.ERROR;
                                 l_tCsvLine[(int)CsvColumns.Remark] = "Error: Wrong HEADER2[31..30], wait until next header 0";
-                                l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Wrong HEADER2[31..30]", l_iNbWordRead, l_iData, l_iTriggerId));
+                                l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Wrong HEADER2[31..30]", l_iNbWordRead, l_iData, l_iAcqCnt));
                             }
                             else
                             {
                                 l_iVal = ((Int32)l_iData & 0x3FFFFFFF);
-                                l_tCsvLine[(int)CsvColumns.Remark] += string.Format("Timestamp inc: {0}", l_iVal - l_iPrevTimestamp);
-                                l_iPrevTimestamp = l_iVal;
-                                l_tCsvLine[(int)CsvColumns.Timestamp] = string.Format("{0}", l_iPrevTimestamp);
-                                nextState = State.HEADER3;
+                                l_tCsvLine[(int)CsvColumns.Remark] += string.Format("Timestamp inc: {0}", l_iVal - l_iTimestamp);
+                                l_iTimestamp = l_iVal;
+                                l_tCsvLine[(int)CsvColumns.Timestamp] = string.Format("{0}", l_iTimestamp);
+                                l_eNextState = State.HEADER3;
                             }
                             break;
 
                         case State.HEADER3:
                             l_tCsvLine[(int)CsvColumns.Type] = l_eState.ToString();
-                            l_tTriggerFlags[0] = (UInt32)(l_iData & 0xFFFFFFFF);
-                            l_tCsvLine[(int)CsvColumns.TimeTriggers] = string.Format("0x{0:X8}", l_tTriggerFlags[0]);
+                            l_tTimeTriggerFlags[0] = l_iData & 0xFFFFFFFF;
+                            l_tCsvLine[(int)CsvColumns.TimeTriggers] = string.Format("0x{0:X8}", l_tTimeTriggerFlags[0]);
                             l_tCsvLine[(int)CsvColumns.Asic] = "0";
                             l_tCsvLine[(int)CsvColumns.Channel] = "31..0";
-                            nextState = State.HEADER4;
+                            l_eNextState = State.HEADER4;
                             break;
 
                         case State.HEADER4:
                             l_tCsvLine[(int)CsvColumns.Type] = l_eState.ToString();
-                            l_tTriggerFlags[1] = (UInt32)(l_iData & 0xFFFFFFFF);
-                            l_tCsvLine[(int)CsvColumns.TimeTriggers] = string.Format("0x{0:X8}", l_tTriggerFlags[1]);
+                            l_tTimeTriggerFlags[1] = l_iData & 0xFFFFFFFF;
+                            l_tCsvLine[(int)CsvColumns.TimeTriggers] = string.Format("0x{0:X8}", l_tTimeTriggerFlags[1]);
                             l_tCsvLine[(int)CsvColumns.Asic] = "1";
                             l_tCsvLine[(int)CsvColumns.Channel] = "31..0";
-                            if ((l_iPrevTriggerId & 1) == 1)
+                            if ((l_iDataMode & 1) == 1)
                             {
-                                nextState = State.PED_DATA;
+                                l_eNextState = State.PED_DATA;
                             }
                             else
                             {
-                                nextState = State.RAW_DATA;
+                                l_eNextState = State.RAW_DATA;
                             }
                             l_tHitFlags[0] = 0;
                             l_tHitFlags[1] = 0;
                             l_tHitNb[0] = 0;
                             l_tHitNb[1] = 0;
-                            l_tTimeFlags[0] = 0;
-                            l_tTimeFlags[1] = 0;
+                            l_tChargeTriggerFlags[0] = 0;
+                            l_tChargeTriggerFlags[1] = 0;
                             break;
 
                         case State.RAW_DATA:
@@ -260,7 +260,7 @@ namespace DordeRa.LibScripting
                                 if ((l_tHitFlags[l_iAsic] & (uint)l_iMask) == (uint)l_iMask)
                                 {
                                     l_tCsvLine[(int)CsvColumns.Remark] = "Warning: Channel already been hit";
-                                    l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Channel already been hit:CH={3};RAW", l_iNbWordRead, l_iData, l_iTriggerId, l_iChannel));
+                                    l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Channel already been hit:CH={3};RAW", l_iNbWordRead, l_iData, l_iAcqCnt, l_iChannel));
                                     l_iWarnings++;
                                 }
                                 else
@@ -272,7 +272,7 @@ namespace DordeRa.LibScripting
 
                                 if (((l_iData >> 12) & 1) == 1)
                                 {
-                                    l_tTimeFlags[l_iAsic] |= (uint)l_iMask;
+                                    l_tChargeTriggerFlags[l_iAsic] |= (uint)l_iMask;
                                     l_tCsvLine[(int)CsvColumns.ChargeTriggers] = "1";
                                 }
                                 else
@@ -282,17 +282,17 @@ namespace DordeRa.LibScripting
 
                                 l_iVal = ((Int32)l_iData >> 25) & 1;
                                 l_tCsvLine[(int)CsvColumns.TimeTriggers] = (l_iVal == 1) ? "1" : "0";
-                                if ((((int)(l_tTriggerFlags[l_iAsic] >> l_iChannel)) & 1) != l_iVal)
+                                if ((((int)(l_tTimeTriggerFlags[l_iAsic] >> l_iChannel)) & 1) != l_iVal)
                                 {
                                     if (l_tCsvLine[(int)CsvColumns.Remark] != "") l_tCsvLine[(int)CsvColumns.Remark] += ", ";
                                     l_tCsvLine[(int)CsvColumns.Remark] += "Warning: Time Trigger bit found in RAW data not set in Header";
-                                    l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Time Trigger bit found in RAW data not set in Header:CH={3};RAW", l_iNbWordRead, l_iData, l_iTriggerId, l_iChannel));
+                                    l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Time Trigger bit found in RAW data not set in Header:CH={3};RAW", l_iNbWordRead, l_iData, l_iAcqCnt, l_iChannel));
                                     l_iWarnings++;
                                 }
 
                                 if ((l_tHitNb[0] == 32) && (l_tHitNb[1] == 32))
                                 {
-                                    nextState = State.TRAILER0;
+                                    l_eNextState = State.TRAILER0;
                                     break;
                                 }
                                 break;
@@ -322,7 +322,7 @@ namespace DordeRa.LibScripting
                                 if ((l_tHitFlags[l_iAsic] & (uint)l_iMask) == (uint)l_iMask)
                                 {
                                     l_tCsvLine[(int)CsvColumns.Remark] = "Warning: Channel already been hit";
-                                    l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Channel already been hit:CH={3};PED", l_iNbWordRead, l_iData, l_iTriggerId, l_iChannel));
+                                    l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Channel already been hit:CH={3};PED", l_iNbWordRead, l_iData, l_iAcqCnt, l_iChannel));
                                     l_iWarnings++;
                                 }
                                 else
@@ -333,7 +333,7 @@ namespace DordeRa.LibScripting
 
                                 if ((l_tHitNb[0] == 32) && (l_tHitNb[1] == 32))
                                 {
-                                    nextState = State.TRAILER0;
+                                    l_eNextState = State.TRAILER0;
                                     break;
                                 }
                                 break;
@@ -347,24 +347,24 @@ namespace DordeRa.LibScripting
                                 }
                                 else
                                 {
-                                    nextState = State.ERROR;
+                                    l_eNextState = State.ERROR;
                                     l_tCsvLine[(int)CsvColumns.Remark] = "Error: Wrong TRAILER0[31..7], wait until next header 0";
-                                    l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Wrong TRAILER0[31..7]", l_iNbWordRead, l_iData, l_iTriggerId));
+                                    l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Wrong TRAILER0[31..7]", l_iNbWordRead, l_iData, l_iAcqCnt));
                                     break;
                                 }
                                 l_tCsvLine[(int)CsvColumns.Channel] = string.Format("Hits Nb A0:{0}, A1:{1}", l_tHitNb[0], l_tHitNb[1]);
                                 l_tCsvLine[(int)CsvColumns.TimeTriggers] = string.Format("Hits A0:{0:X8}", l_tHitFlags[0]);
                                 l_tCsvLine[(int)CsvColumns.ChargeTriggers] = string.Format("Hits A1:{0:X8}", l_tHitFlags[1]);
                                 l_iVal = ((Int32)l_iData >> 4) & 7;
-                                if (l_iVal != l_iPrevTriggerId)
+                                if (l_iVal != l_iDataMode)
                                 {
                                     l_tCsvLine[(int)CsvColumns.Remark] = "Warning: Data Mode differs from mode set in HEADER";
-                                    l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Data Mode differs from mode set in HEADER:Prev={3}, Current={4}", l_iNbWordRead, l_iData, l_iTriggerId, l_iPrevTriggerId, l_iVal));
+                                    l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Data Mode differs from mode set in HEADER:Prev={3}, Current={4}", l_iNbWordRead, l_iData, l_iAcqCnt, l_iDataMode, l_iVal));
                                     l_iWarnings++;
                                 }
                                 l_tCsvLine[(int)CsvColumns.DataMode] = string.Format("0x{0:X1}", l_iVal);
                                 l_tCsvLine[(int)CsvColumns.TriggerID] = string.Format("0x{0:X1}", l_iData & 0xF);
-                                nextState = State.TRAILER1;
+                                l_eNextState = State.TRAILER1;
                                 break;
                             }
 
@@ -373,14 +373,14 @@ namespace DordeRa.LibScripting
                             l_tCsvLine[(int)CsvColumns.Asic] = "0";
                             l_iVal = ((Int32)l_iData & -1);
                             l_tCsvLine[(int)CsvColumns.ChargeTriggers] = string.Format("0x{0:X8}", l_iVal);
-                            if (((l_iPrevTriggerId & 1) == 0) && ((uint)l_iVal != (l_tTimeFlags[0])))
+                            if (((l_iDataMode & 1) == 0) && ((uint)l_iVal != (l_tChargeTriggerFlags[0])))
                             {
                                 l_tCsvLine[(int)CsvColumns.Remark] = "Warning: Charge Trigger(s) found in RAW data not set in TRAILER";
-                                l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Charge Trigger(s) found in RAW data not set in TRAILER:Prev={3:X8}, Current={4:X8}", l_iNbWordRead, l_iData, l_iTriggerId, l_tTimeFlags[0], l_iVal));
+                                l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Charge Trigger(s) found in RAW data not set in TRAILER:Prev={3:X8}, Current={4:X8}", l_iNbWordRead, l_iData, l_iAcqCnt, l_tChargeTriggerFlags[0], l_iVal));
                                 l_iWarnings++;
                             }
                             l_tCsvLine[(int)CsvColumns.Channel] = "31..0";
-                            nextState = State.TRAILER2;
+                            l_eNextState = State.TRAILER2;
                             break;
 
                         case State.TRAILER2:
@@ -388,14 +388,14 @@ namespace DordeRa.LibScripting
                             l_tCsvLine[(int)CsvColumns.Asic] = "1";
                             l_iVal = ((Int32)l_iData & -1);
                             l_tCsvLine[(int)CsvColumns.ChargeTriggers] = string.Format("0x{0:X8}", l_iData);
-                            if (((l_iPrevTriggerId & 1) == 0) && ((uint)l_iVal != l_tTimeFlags[1]))
+                            if (((l_iDataMode & 1) == 0) && ((uint)l_iVal != l_tChargeTriggerFlags[1]))
                             {
                                 l_tCsvLine[(int)CsvColumns.Remark] = "Warning: Charge Trigger(s) found in RAW data not set in TRAILER";
-                                l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Charge Trigger(s) found in RAW data not set in TRAILER:Prev={3:X8}, Current={4:X8}", l_iNbWordRead, l_iData, l_iTriggerId, l_tTimeFlags[1], l_iVal));
+                                l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2};Charge Trigger(s) found in RAW data not set in TRAILER:Prev={3:X8}, Current={4:X8}", l_iNbWordRead, l_iData, l_iAcqCnt, l_tChargeTriggerFlags[1], l_iVal));
                                 l_iWarnings++;
                             }
                             l_tCsvLine[(int)CsvColumns.Channel] = "31..0";
-                            nextState = State.TRAILER3;
+                            l_eNextState = State.TRAILER3;
                             break;
 
                         case State.TRAILER3:
@@ -405,27 +405,27 @@ namespace DordeRa.LibScripting
                             }
                             else
                             {
-                                nextState = State.ERROR;
+                                l_eNextState = State.ERROR;
                                 l_tCsvLine[(int)CsvColumns.Remark] = "Error: Wrong TRAILER3, wait until next header 0";
-                                l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2}Wrong TRAILER3", l_iNbWordRead, l_iData, l_iTriggerId));
+                                l_sbErrorContent.AppendLine(string.Format("Line={0};Word=0x{1:X8};Acq#:{2}Wrong TRAILER3", l_iNbWordRead, l_iData, l_iAcqCnt));
                                 break;
                             }
-                            nextState = State.HEADER0;
+                            l_eNextState = State.HEADER0;
                             break;
 
                         default:
-                            nextState = State.ERROR;
+                            l_eNextState = State.ERROR;
                             break;
                     }
 
-                    if (nextState == State.ERROR)
+                    if (l_eNextState == State.ERROR)
                     {
                         l_iErrors++;
                         l_eState = State.FIND_HEADER;
                     }
                     else
                     {
-                        l_eState = nextState;
+                        l_eState = l_eNextState;
                     }
 
                     l_csv = "";
@@ -438,7 +438,7 @@ namespace DordeRa.LibScripting
                 }
                 catch (Exception l_oException)
                 {
-                    exception = true;
+                    l_bException = true;
                     if (!(l_oException is EndOfStreamException))
                     {
                         x_msg = "ERROR : IO access during DAQ read file : " + l_oException.Message;
