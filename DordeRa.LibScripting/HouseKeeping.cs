@@ -400,7 +400,7 @@ namespace DordeRa.LibScripting
                     }
 
                     l_tmpStr = l_tmpStr + (l_min).ToString() + ";";
-                    l_tmpFloatMinStr = l_tmpFloatMinStr + Convert(l_i, (int)l_min, x_v2).ToString(x_v2 ? HkbChannelFormat_v2[l_i] : HkbChannelFormat[l_i]) + ";";
+                    l_tmpFloatMinStr = l_tmpFloatMinStr + Convert(l_i, l_min, x_v2).ToString(x_v2 ? HkbChannelFormat_v2[l_i] : HkbChannelFormat[l_i]) + ";";
                 }
                 else
                 {
@@ -429,7 +429,7 @@ namespace DordeRa.LibScripting
                     }
 
                     l_tmpStr = l_tmpStr + (l_max).ToString() + ";";
-                    l_tmpFloatMaxStr = l_tmpFloatMaxStr + Convert(l_i, (int)l_max, x_v2).ToString(x_v2 ? HkbChannelFormat_v2[l_i] : HkbChannelFormat[l_i]) + ";";
+                    l_tmpFloatMaxStr = l_tmpFloatMaxStr + Convert(l_i, l_max, x_v2).ToString(x_v2 ? HkbChannelFormat_v2[l_i] : HkbChannelFormat[l_i]) + ";";
                 }
                 else
                 {
@@ -463,7 +463,7 @@ namespace DordeRa.LibScripting
                     }
 
                     l_tmpStr = l_tmpStr + (l_max - l_min).ToString() + ";";
-                    l_tmpFloatMaxMinStr = l_tmpFloatMaxMinStr + Convert(l_i, (int)(l_max - l_min), x_v2, l_avg).ToString(x_v2 ? HkbChannelFormat_v2[l_i] : HkbChannelFormat[l_i]) + ";";
+                    l_tmpFloatMaxMinStr = l_tmpFloatMaxMinStr + Convert(l_i, l_max - l_min, x_v2, l_avg).ToString(x_v2 ? HkbChannelFormat_v2[l_i] : HkbChannelFormat[l_i]) + ";";
                 }
                 else
                 {
