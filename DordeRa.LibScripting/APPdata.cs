@@ -229,7 +229,7 @@ namespace DordeRa.LibScripting
                 checkWord2 += word;
                 checkWord1 += checkWord2;
                 csvColumns[(int)CsvColumns.Chip] += ((6 * subID + id).ToString());
-                UInt32 chipWord = (UInt32)(word & 0xFFFFFF);
+                UInt32 chipWord = word & 0xFFFFFF;
                 if (type == 2)
                 {
                   csvColumns[(int)CsvColumns.Type] = "Chip Data";

@@ -139,7 +139,7 @@ namespace DordeRa.LibScripting
     /// <param name="x_msg">A message for the error (string) (out parameter)</param>
     /// <param name="x_debug">Debug flag (bool)</param>
     /// <returns>Number of bits read</returns>
-    internal int ExtractToSCV(string x_fileName, out string x_msg, bool x_debug = false)
+    internal int ExtractToText(string x_fileName, out string x_msg, bool x_debug = false)
     {
       x_msg = "";
       m_nbRead = 0;

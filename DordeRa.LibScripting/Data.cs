@@ -41,9 +41,9 @@ namespace DordeRa.LibScripting
             int l_cherr = 0;
             string l_error = "";
 
-            bool l_eof = true;
+            bool l_continue = true;
 
-            while (l_eof)
+            while (l_continue)
             {
                 UInt32 l_val = 0;
 
@@ -52,14 +52,14 @@ namespace DordeRa.LibScripting
                     l_val = l_br.ReadUInt32();
                     l_cnt++;
 
-                    int l_eofpad = (int)(l_val >> 24) & 0x3F;
+                    int l_evt = (int)(l_val >> 24) & 0x3F;
 
-                    if (l_eofpad != l_evnt)
+                    if (l_evt != l_evnt)
                     {
                         if (k != DataNb)
                             l_cherr++;
 
-                        l_evnt = l_eofpad;
+                        l_evnt = l_evt;
                         l_nb++;
                         k = 0;
                     }
@@ -69,7 +69,7 @@ namespace DordeRa.LibScripting
                 }
                 catch (Exception e)
                 {
-                    l_eof = false;
+                    l_continue = false;
 
                     if (!(e is EndOfStreamException))
                         if ((l_val & 0xFFFFFF) != 0xEFFACE)
@@ -148,14 +148,14 @@ namespace DordeRa.LibScripting
             int DataNb = 384;
 
             StringBuilder l_csvdata = new StringBuilder();
-            string l_thirdrow = "Channel" + Delim;
+            string l_csvRow = "Channel" + Delim;
 
 
 
             for (int i = 0; i < x_febNb; i++)
-                l_thirdrow += String.Format("Mean-FEB{0}{1}Sigma-FEB{2}{3}", i, Delim, i, Delim);
+                l_csvRow += String.Format("Mean-FEB{0}{1}Sigma-FEB{2}{3}", i, Delim, i, Delim);
 
-            l_csvdata.AppendLine(l_thirdrow);
+            l_csvdata.AppendLine(l_csvRow);
 
             List<double>[,] l_datum = new List<double>[x_febNb, DataNb];
             for (int i = 0; i < x_febNb; i++) for (int j = 0; j < DataNb; j++)
@@ -176,9 +176,9 @@ namespace DordeRa.LibScripting
 
             string l_error = "";
 
-            bool l_eof = true;
+            bool l_continue = true;
 
-            while (l_eof)
+            while (l_continue)
             {
                 UInt32 l_val = 0;
 
@@ -189,7 +189,7 @@ namespace DordeRa.LibScripting
 
                     if (l_val == 0xFFFFFFFF)
                     {
-                        l_eof = false;
+                        l_continue = false;
                         break;
                     }
 
@@ -241,7 +241,7 @@ namespace DordeRa.LibScripting
                 }
                 catch (Exception e)
                 {
-                    l_eof = false;
+                    l_continue = false;
 
                     if (!(e is EndOfStreamException))
                     {
@@ -269,7 +269,7 @@ namespace DordeRa.LibScripting
 
                 for (int ch = 0; ch < DataNb; ++ch)
                 {
-                    l_thirdrow = ch.ToString() + Delim;
+                    l_csvRow = ch.ToString() + Delim;
 
                     for (int feb = 0; feb < x_febNb; ++feb)
                     {
@@ -277,11 +277,11 @@ namespace DordeRa.LibScripting
                         double mean = ch_feb.Average();
                         double sigma = Math.Sqrt(l_datum[feb, ch].Average(v => (v - mean) * (v - mean)));
 
-                        l_thirdrow += mean.ToString() + Delim;
-                        l_thirdrow += sigma.ToString() + Delim;
+                        l_csvRow += mean.ToString() + Delim;
+                        l_csvRow += sigma.ToString() + Delim;
                     }
 
-                    l_csvdata.AppendLine(l_thirdrow);
+                    l_csvdata.AppendLine(l_csvRow);
 
                 }
 
