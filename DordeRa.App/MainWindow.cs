@@ -189,9 +189,9 @@ public class MainWindow: Gtk.Window, IGuiApplication
                  m_libMenu = new USBLibMenu(this, l_accelGroup, l_extension);
             else m_libMenu = new EthLibMenu(this, l_accelGroup, l_extension);
             {
-                int l_tmp = 0;
-                LibAssemblyVersion(out l_tmp);
-                lblVersion.Text = "Version: " + AppAssemblyInfo.Version + string.Format("({0})", l_tmp);
+                int l_latestSvnReleased = 0;
+                LibAssemblyVersion(out l_latestSvnReleased);
+                lblVersion.Text = "Version: " + AppAssemblyInfo.Version + string.Format("({0})", l_latestSvnReleased);
             }
 
             m_libMenu.ConfigLoaded += (x_configFilename, x_dataTree) => {
@@ -324,7 +324,7 @@ public class MainWindow: Gtk.Window, IGuiApplication
 
         UpdateFileName("");
 
-        // regenerate glad tree
+        // regenerate data tree
         var dataTreeRoot = new DataTreeRoot(x_descTree);
         dataTreeRoot.ValueChanged += OnDataTreeValueChanged;
         if (!m_appSettings.LibSettings.BoardLibSettings.Configuration.BoardOnEthernet.Enabled)
@@ -416,8 +416,8 @@ public class MainWindow: Gtk.Window, IGuiApplication
             if (gui != null)
             {
                 notebook.Add(gui);
-                var reiter = new Label(dataTree.Name);
-                notebook.SetTabLabel(gui, reiter);
+                var tabLabel = new Label(dataTree.Name);
+                notebook.SetTabLabel(gui, tabLabel);
             }
         }
 
