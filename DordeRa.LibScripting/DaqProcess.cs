@@ -317,7 +317,7 @@ namespace DordeRa.LibScripting
             if (x_asynchronous)
             {
                 m_tProcess = new Thread(processGtsAndGateCheck);
-                m_tProcess.Name = "ThreadProcessChopDaq";
+                m_tProcess.Name = "ThreadProcessGtsAndGateCheck";
                 m_tProcess.IsBackground = true;
                 m_tProcess.Start(l_obj);
             }

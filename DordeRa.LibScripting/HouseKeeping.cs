@@ -304,22 +304,22 @@ namespace DordeRa.LibScripting
             for (int l_j = 0; l_j < l_maxRows; l_j++)
             {
                 l_tmpStr = "";
-                string l_tmpStr2 = "";
+                string l_tmpFloatStr = "";
                 for (int l_i = 0; l_i < (int)HouseKeepingChannel.NB_CHANNELS; l_i++)
                 {
                     if (l_j < l_hkValues[l_i].Count)
                     {
                         l_tmpStr = l_tmpStr + l_hkValues[l_i][l_j] + ";";
-                        l_tmpStr2 = l_tmpStr2 + Convert(l_i, l_hkValues[l_i][l_j], x_v2).ToString(x_v2 ? HkbChannelFormat_v2[l_i] : HkbChannelFormat[l_i]) + ";";
+                        l_tmpFloatStr = l_tmpFloatStr + Convert(l_i, l_hkValues[l_i][l_j], x_v2).ToString(x_v2 ? HkbChannelFormat_v2[l_i] : HkbChannelFormat[l_i]) + ";";
                     }
                     else
                     {
                         l_tmpStr = l_tmpStr + ";";
-                        l_tmpStr2 = l_tmpStr2 + ";";
+                        l_tmpFloatStr = l_tmpFloatStr + ";";
                     }
                 }
                 l_strSb.AppendLine(l_tmpStr);
-                l_floatSb.AppendLine(l_tmpStr2);
+                l_floatSb.AppendLine(l_tmpFloatStr);
             }
 
             l_tmpStr = "Raw Average;";
