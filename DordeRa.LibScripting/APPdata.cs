@@ -84,7 +84,7 @@ namespace DordeRa.LibScripting
         x_msg = "Starting word is greater than file size";
         return 0;
       }
-      FileStream inputFile = File.Open(daqFile, FileMode.Open);
+      FileStream inputFile = File.Open(daqFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
       if (x_startingWordToRead > 0)
       {
         inputFile.Seek((long)x_startingWordToRead * 4, SeekOrigin.Begin);
@@ -280,7 +280,7 @@ namespace DordeRa.LibScripting
         File.WriteAllText(x_daqFileIn + ".csv", buffer.ToString());
         if (nbChipErr > 0 || nbAppErr > 0 || nbDecoErr > 0 || nbCheckSumErr > 0 || nbL1AErr > 0)
         {
-          x_msg = string.Format("Issues detected : Decoding errors = {0}, L1A errors = {1}, APP errors = {2}, Chip errors = {3}, Checksum Errors = {4}",
+          x_msg += (x_msg != "" ? "\n" : "") + string.Format("Issues detected : Decoding errors = {0}, L1A errors = {1}, APP errors = {2}, Chip errors = {3}, Checksum Errors = {4}",
                                 nbDecoErr, nbL1AErr, nbAppErr, nbChipErr, nbCheckSumErr);
         }
       }

@@ -163,7 +163,7 @@ namespace DordeRa.LibScripting
       string zeros = string.Concat(Enumerable.Repeat("0", 48));
 
       //Open files
-      using (BinaryReader chip = new BinaryReader(File.Open(x_fileName + ".chip", FileMode.Open)))
+      using (BinaryReader chip = new BinaryReader(File.Open(x_fileName + ".chip", FileMode.Open, FileAccess.Read)))
       {
         using (StreamWriter myfile = new StreamWriter(outFile))
         {
@@ -469,9 +469,9 @@ namespace DordeRa.LibScripting
           {
             read = false;
             if (e is ArgumentOutOfRangeException)
-              Console.WriteLine("ERROR : " + e.Message);
+              Console.WriteLine(x_msg = "ERROR : " + e.Message);
             else if (!(e is EndOfStreamException))
-              Console.WriteLine("ERROR : IO access during CHIP read file : " + e.Message);
+              Console.WriteLine(x_msg = "ERROR : IO access during CHIP read file : " + e.Message);
           }
         }
       }

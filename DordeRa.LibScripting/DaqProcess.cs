@@ -145,7 +145,7 @@ namespace DordeRa.LibScripting
         /// <summary>
         /// Asynchronous process flag.
         /// </summary>
-        private static bool m_abort;
+        private bool m_abort;
 
         /// <summary>
         /// Set to only data without the CSV part
@@ -361,7 +361,7 @@ namespace DordeRa.LibScripting
                 {
                     UInt64 l_wordNb = 0;
 
-                    FileStream l_fs = File.Open(FilenameIn, System.IO.FileMode.Open);
+                    FileStream l_fs = File.Open(FilenameIn, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     if (m_startingWordToRead > 0)
                     {
                         l_fs.Seek((Int64)m_startingWordToRead * 4, System.IO.SeekOrigin.Begin);
@@ -565,7 +565,7 @@ namespace DordeRa.LibScripting
                                             case 0x60000:
                                                 l_csvRowData[(int)Columns.WordId] += " / GTS TAG + GATE NUMBER RESET";
                                                 break;
-                                            case 0xFFFF:
+                                            case UInt32 _ when (l_number & 0xFFFF) > 0:
                                                 l_csvRowData[(int)Columns.WordId] += " / ERRORS = " + string.Format("0x{0:X4}", l_number);
                                                 break;
                                             default:
@@ -767,7 +767,7 @@ namespace DordeRa.LibScripting
             string l_fileErr = "";
             if (File.Exists(FilenameIn))
             {
-                BinaryReader l_reader = new BinaryReader(File.Open(FilenameIn, System.IO.FileMode.Open));
+                BinaryReader l_reader = new BinaryReader(File.Open(FilenameIn, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                 UInt64 l_nbWords = (UInt64)new FileInfo(FilenameIn).Length / 4;
                 if ((m_nbWordToRead > 0) && (m_nbWordToRead < l_nbWords)) { l_nbWords = m_nbWordToRead; }
                 UInt64 l_stopTime = (l_nbWords > 50) ? l_nbWords - 50 : l_nbWords;
@@ -1195,7 +1195,7 @@ namespace DordeRa.LibScripting
                 l_error = "Input file doesn't exist anymore, impossible to convert.";
             }
             m_close?.Invoke();
-            m_end(l_error, l_numberOfErrors > 0 ? DaqProcess.Severity.Error : DaqProcess.Severity.Warning, "GTS and Gate Check");
+            m_end(l_error, l_numberOfErrors > 0 || (l_error != "" && l_numberOfWarnings == 0) ? DaqProcess.Severity.Error : DaqProcess.Severity.Warning, "GTS and Gate Check");
             m_tProcess = null;
         }
 
@@ -1378,9 +1378,10 @@ namespace DordeRa.LibScripting
             m_abort = false;
             if (File.Exists(FilenameIn))
             {
-                BinaryReader l_reader = new BinaryReader(File.Open(FilenameIn, System.IO.FileMode.Open));
+                BinaryReader l_reader = new BinaryReader(File.Open(FilenameIn, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                 UInt64 l_nbWords = (UInt64)new FileInfo(FilenameIn).Length / 4;
                 if ((m_nbWordToRead > 0) && (m_nbWordToRead < l_nbWords)) { l_nbWords = m_nbWordToRead; }
+                BinErrorDesc.Clear();
                 BinErrorDesc.Add($"Word Index;Word Read");
                 try
                 {
@@ -1488,7 +1489,7 @@ namespace DordeRa.LibScripting
 
             if (File.Exists(FilenameIn))
             {
-                BinaryReader l_reader = new BinaryReader(File.Open(FilenameIn, System.IO.FileMode.Open));
+                BinaryReader l_reader = new BinaryReader(File.Open(FilenameIn, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                 UInt64 l_nbWords = (UInt64)new FileInfo(FilenameIn).Length / 4;
                 if ((m_nbWordToRead > 0) && (m_nbWordToRead < l_nbWords)) { l_nbWords = m_nbWordToRead; }
                 try
@@ -1584,7 +1585,7 @@ namespace DordeRa.LibScripting
             m_abort = false;
             if (File.Exists(FilenameIn))
             {
-                BinaryReader l_reader = new BinaryReader(File.Open(FilenameIn, System.IO.FileMode.Open));
+                BinaryReader l_reader = new BinaryReader(File.Open(FilenameIn, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                 UInt64 l_nbWords = (UInt64)new FileInfo(FilenameIn).Length / 4;
                 if ((m_nbWordToRead > 0) && (m_nbWordToRead < l_nbWords)) { l_nbWords = m_nbWordToRead; }
                 try
@@ -1608,6 +1609,7 @@ namespace DordeRa.LibScripting
                     byte l_csTagCurrent = 0;
                     bool l_noFall = false;
 
+                    BinErrorDesc.Clear();
                     if (EdgeTypeSelected == EdgeType.TimeDiff)
                     {
                         BinErrorDesc.Add("Description" + m_csvSeparator + "WordIndexInFile" + m_csvSeparator + "WordValue" + m_csvSeparator + "Channel" + m_csvSeparator + "EdgeType" + m_csvSeparator + "TagID" + m_csvSeparator + "HitID" + m_csvSeparator + "Time");
@@ -1697,7 +1699,7 @@ namespace DordeRa.LibScripting
                                                 if (l_csHitPrevious == l_csHitCurrent)
                                                 {
                                                     int l_csTimeElapsed = l_csTimePrevious + TimeGtsOverflowPeriod - l_csTimeCurrent;
-                                                    if ((l_csTimeElapsed >= 0) && ((l_csTimePrevious < HistogramData.NbBins)))
+                                                    if ((l_csTimeElapsed >= 0) && ((l_csTimeElapsed < HistogramData.NbBins)))
                                                     {
                                                         HistogramData.Data[l_csChannel][l_csTimeElapsed]++;
                                                         HistogramData.NbBinEvents[l_csChannel]+= 1;
@@ -1860,13 +1862,14 @@ namespace DordeRa.LibScripting
         public String writeErrors(out bool x_errorDetected)
         {
             string textError = null;
+            StreamWriter l_writer = null;
 
             x_errorDetected = false;
             try
             {
                 if(BinErrorDesc.Count > 1)
                 {
-                    StreamWriter l_writer = File.CreateText(Path.ChangeExtension(FilenameOut, ".ErrorDesc") + ".csv");
+                    l_writer = File.CreateText(Path.ChangeExtension(FilenameOut, ".ErrorDesc") + ".csv");
                     for (int i=0; i< BinErrorDesc.Count; i++)
                     {
                         l_writer.WriteLine(BinErrorDesc[i]);
@@ -1911,6 +1914,7 @@ namespace DordeRa.LibScripting
             catch
             {
                 textError = "IO access during write on Error files (file probably opened in other application)";
+                try { l_writer?.Close(); } catch { }
             }
             return textError;
         }

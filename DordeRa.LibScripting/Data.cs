@@ -34,7 +34,7 @@ namespace DordeRa.LibScripting
 
             int k = DataNb;
 
-            BinaryReader l_br = new BinaryReader(File.Open(x_filename + ".daq", FileMode.Open));
+            BinaryReader l_br = new BinaryReader(File.Open(x_filename + ".daq", FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             int l_nb = 0;
             int l_cnt = 0;
             int l_evnt = -1;
@@ -98,8 +98,8 @@ namespace DordeRa.LibScripting
                 for (int i = 0; i < DataNb; ++i)
                 {
                     List<double> ch = l_datum[i];
-                    double mean = ch.Average();
-                    double sigma = Math.Sqrt(l_datum[i].Average(v => (v - mean) * (v - mean)));
+                    double mean = ch.DefaultIfEmpty(double.NaN).Average();
+                    double sigma = Math.Sqrt(l_datum[i].DefaultIfEmpty(double.NaN).Average(v => (v - mean) * (v - mean)));
 
                     daqdata[0] = i.ToString();
                     daqdata[1] = mean.ToString();
@@ -161,7 +161,7 @@ namespace DordeRa.LibScripting
             for (int i = 0; i < x_febNb; i++) for (int j = 0; j < DataNb; j++)
                     l_datum[i, j] = new List<double>();
 
-            BinaryReader l_br = new BinaryReader(File.Open(x_filename + ".daq", FileMode.Open));
+            BinaryReader l_br = new BinaryReader(File.Open(x_filename + ".daq", FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             int l_cnt = 0;
             int l_chWordErr = 0;
             int l_FIFOErr = 0;
@@ -274,8 +274,8 @@ namespace DordeRa.LibScripting
                     for (int feb = 0; feb < x_febNb; ++feb)
                     {
                         List<double> ch_feb = l_datum[feb, ch];
-                        double mean = ch_feb.Average();
-                        double sigma = Math.Sqrt(l_datum[feb, ch].Average(v => (v - mean) * (v - mean)));
+                        double mean = ch_feb.DefaultIfEmpty(double.NaN).Average();
+                        double sigma = Math.Sqrt(l_datum[feb, ch].DefaultIfEmpty(double.NaN).Average(v => (v - mean) * (v - mean)));
 
                         l_csvRow += mean.ToString() + Delim;
                         l_csvRow += sigma.ToString() + Delim;

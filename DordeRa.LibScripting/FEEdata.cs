@@ -105,7 +105,7 @@ namespace DordeRa.LibScripting
                 return 0;
             }
 
-            FileStream l_oInFile = System.IO.File.Open(x_daqFileIn + ".daq", System.IO.FileMode.Open);
+            FileStream l_oInFile = System.IO.File.Open(x_daqFileIn + ".daq", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
             if (x_startingWordToRead > 0)
             {
                 l_oInFile.Seek((long)x_startingWordToRead * 4, System.IO.SeekOrigin.Begin);
@@ -454,7 +454,7 @@ namespace DordeRa.LibScripting
                 File.WriteAllText(x_daqFileIn + ".csv", l_sbCsvContent.ToString());
                 if ((l_iErrors > 0) || (l_iWarnings > 0))
                 {
-                    x_msg = string.Format("Issues detected : Decoding errors = {0}, Decoded warnings = {1}", l_iErrors, l_iWarnings);
+                    x_msg += (x_msg != "" ? "\n" : "") + string.Format("Issues detected : Decoding errors = {0}, Decoded warnings = {1}", l_iErrors, l_iWarnings);
                 }
                 File.WriteAllText(x_daqFileIn + "_err.csv", l_sbErrorContent.ToString());
             }

@@ -254,7 +254,7 @@ namespace DordeRa.LibScripting
             {
                 l_hkValues[l_i] = new List<int>();
             }
-            BinaryReader l_fileIn = new BinaryReader(File.Open(x_fileIn + ".daq", FileMode.Open));
+            BinaryReader l_fileIn = new BinaryReader(File.Open(x_fileIn + ".daq", FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             bool l_go = true;
             int l_errCnt = 0;
             while (l_go)
@@ -326,7 +326,7 @@ namespace DordeRa.LibScripting
             string l_tmpFloatAvgStr = "Average;";
             for (int l_i = 0; l_i < (int)HouseKeepingChannel.NB_CHANNELS; l_i++)
             {
-                if (l_hkValues[l_i].Count != 0)
+                if (l_hkValues[l_i].Count > Math.Max(x_skipStatRowNb, 0))
                 {
                     double l_avg = 0;
                     if (x_skipStatRowNb > 0)
@@ -354,7 +354,7 @@ namespace DordeRa.LibScripting
             string l_tmpFloatStdStr = "Standard Dev;";
             for (int l_i = 0; l_i < (int)HouseKeepingChannel.NB_CHANNELS; l_i++)
             {
-                if (l_hkValues[l_i].Count != 0)
+                if (l_hkValues[l_i].Count > Math.Max(x_skipStatRowNb, 0))
                 {
                     double l_avg = 0;
                     double l_std = 0;
@@ -385,7 +385,7 @@ namespace DordeRa.LibScripting
             string l_tmpFloatMinStr = "Min;";
             for (int l_i = 0; l_i < (int)HouseKeepingChannel.NB_CHANNELS; l_i++)
             {
-                if (l_hkValues[l_i].Count != 0)
+                if (l_hkValues[l_i].Count > Math.Max(x_skipStatRowNb, 0))
                 {
                     int l_min;
                     if (x_skipStatRowNb > 0)
@@ -414,7 +414,7 @@ namespace DordeRa.LibScripting
             string l_tmpFloatMaxStr = "Max;";
             for (int l_i = 0; l_i < (int)HouseKeepingChannel.NB_CHANNELS; l_i++)
             {
-                if (l_hkValues[l_i].Count != 0)
+                if (l_hkValues[l_i].Count > Math.Max(x_skipStatRowNb, 0))
                 {
                     int l_max;
                     if (x_skipStatRowNb > 0)
@@ -443,7 +443,7 @@ namespace DordeRa.LibScripting
             string l_tmpFloatMaxMinStr = "Max-Min;";
             for (int l_i = 0; l_i < (int)HouseKeepingChannel.NB_CHANNELS; l_i++)
             {
-                if (l_hkValues[l_i].Count != 0)
+                if (l_hkValues[l_i].Count > Math.Max(x_skipStatRowNb, 0))
                 {
                     int l_max, l_min;
                     double l_avg;
@@ -482,7 +482,7 @@ namespace DordeRa.LibScripting
 
             try
             {
-                string l_fileOut = Path.GetDirectoryName(x_fileIn) + "/" + Path.GetFileNameWithoutExtension(x_fileIn);
+                string l_fileOut = Path.Combine(Path.GetDirectoryName(x_fileIn), Path.GetFileNameWithoutExtension(x_fileIn));
                 File.WriteAllText(l_fileOut + ".csv", l_strSb.ToString());
                 File.WriteAllText(l_fileOut + "_float.csv", l_floatSb.ToString());
                 File.WriteAllText(l_fileOut + "_stats.csv", l_statsSb.ToString());

@@ -37,8 +37,10 @@ namespace GpioBoard.Tests
                 App.WriteWords("fee.daq", 0x81FFAAB8, 0x00000001, 0xC0000010, 0x00000001, 0x00000000, 0x0208B123,
                     0x00000081, 0x00000001, 0x00000000, 0x82FF3333, 0xCAFEDECA);
                 string l_fee = Path.Combine(App.Dir, "fee");
-                Assert.Equal("11|-1|ERROR: 'None' is not a method callable from the socket|ERROR: 'Nope' is not a method callable from the socket|11|",
-                    Ask(l_port, "CheckAndExtractFEEData " + l_fee, "CheckAndExtractFEEData " + l_fee + "-none", "None " + l_fee, "Nope", "CheckAndExtractFEEData " + l_fee));
+                // the DAQ file held open by an acquisition that lets readers in
+                using (new FileStream(l_fee + ".daq", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                    Assert.Equal("11|-1|ERROR: 'None' is not a method callable from the socket|ERROR: 'Nope' is not a method callable from the socket|11|",
+                        Ask(l_port, "CheckAndExtractFEEData " + l_fee, "CheckAndExtractFEEData " + l_fee + "-none", "None " + l_fee, "Nope", "CheckAndExtractFEEData " + l_fee));
                 var l_csv = File.ReadAllLines(l_fee + ".csv");
                 Assert.Equal(11, l_csv.Length);
                 Assert.StartsWith("0x0208B123;RAW_DATA;", l_csv[6]);
