@@ -127,6 +127,7 @@ public class MainWindow: Gtk.Window, IGuiApplication
         m_appScripting = new LibScripting();
 
         // reads the application settings
+        var l_continue = true;
         Action<System.Action, string> actionShowMessage = (System.Action x_action, string x_msg) =>
         {
             try
@@ -139,9 +140,9 @@ public class MainWindow: Gtk.Window, IGuiApplication
                 x_startWindow.Hide();
 
                 l_userInput.ShowAlways(e, $"An error occurred while {x_msg}!", UserInputChoices.Ok);
+                l_continue = false;
             }
         };
-        var l_continue = true;
         actionShowMessage(() =>
         {
             try
@@ -230,6 +231,9 @@ public class MainWindow: Gtk.Window, IGuiApplication
             this.menubar.ShowAll();
 
         }, "creating menus");
+
+        if (!l_continue)
+            return;
 
         AppMonitoring = null;
 

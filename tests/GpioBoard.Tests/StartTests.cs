@@ -42,5 +42,16 @@ namespace GpioBoard.Tests
             Gui.WaitFor(() => l_window != null, "the window");
             App.Close(l_window);
         }
+
+        [Fact]
+        public void AFailureWhileCreatingTheMenusStopsTheStart()
+        {
+            App.Prepare(x_settings => x_settings["AppSettings"]["DataProcessing"]["PlotColors"] = null);
+            MainWindow l_window = null;
+            Gui.Post(() => l_window = App.Create());
+            Assert.StartsWith("An error occurred while creating menus!", Gui.Answer<MessageDialog>(ResponseType.Ok));
+            Gui.WaitFor(() => l_window != null, "the window without a second error");
+            App.Close(l_window);
+        }
     }
 }
