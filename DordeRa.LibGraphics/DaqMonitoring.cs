@@ -38,7 +38,7 @@ namespace DordeRa.LibGraphics
             if(Writer !=null)
             {
                 DateTime l_end = DateTime.Now.AddMilliseconds(m_refreshPeriod / 2);
-                while (Writer.MonitoringDeQueue(ref l_daqword) && DateTime.Now < l_end)
+                while (DateTime.Now < l_end && Writer.MonitoringDeQueue(ref l_daqword))
                 {
                     decodeAmplitudeHisto(l_daqword, m_amplitudeId, m_histogram);
                 }

@@ -138,7 +138,7 @@ namespace DordeRa.LibGraphics
                 l_plot.autoscaleX();
                 l_plot.autoscaleY();
                 l_plot.FileName = m_daqProcess.FilenameIn;
-                l_plot.PlotType = m_daqProcess.AmplitudeIdSelected.ToString();
+                l_plot.PlotType = m_daqProcess.AmplitudeIdSelected != DaqProcess.AmplitudeId.None ? m_daqProcess.AmplitudeIdSelected.ToString() : m_daqProcess.EdgeTypeSelected.ToString();
                 var l_error = m_daqProcess.writeErrors(out var l_errors);
                 if (l_error == null)
                 {

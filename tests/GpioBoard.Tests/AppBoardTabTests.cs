@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using DramedorFrontEnd.GuiTools;
 using DramedorFrontEnd.Tools;
 using Gtk;
@@ -75,6 +76,7 @@ namespace GpioBoard.Tests
                 Assert.StartsWith("DAQ to Plot Time Histogram error: Impossible to perform TIME DIFF histogram with all channels at a time, channel '0'", Gui.Answer<MessageDialog>(ResponseType.Ok));
                 l_plot = WaitForWindow<HistogramPlotWindow>(x_w => x_w != l_plot);
                 Assert.StartsWith("CH0: 1 events, mean 50.00", Gui.Run(() => l_plot.SummaryText));
+                Assert.EndsWith(" - TimeDiff", Gui.Run(() => l_plot.Title));
             }
             finally
             {
@@ -88,15 +90,21 @@ namespace GpioBoard.Tests
             var l_window = App.Start();
             try
             {
+                // A backlog larger than one refresh decodes: each refresh that runs out of time must keep the words it leaves
                 var l_words = Enumerable.Repeat(0x30202010u, 3).Concat(Enumerable.Repeat(0x30902020u, 5))
-                    .Concat(new[] { 0x30903020u, 0x20904020u, 0x00100001u }).ToArray();
+                    .Concat(new[] { 0x30903020u, 0x20904020u, 0x00100001u }).Concat(Enumerable.Repeat(0x30A02030u, 2000000)).ToArray();
                 Environment.SetEnvironmentVariable("UFE_STANDIN_DAQ", App.WriteWords("hg.daq", l_words));
-                Gui.Run(() => l_window.DaqFilename = Path.Combine(App.Dir, "run.daq"));
+                string l_run = Path.Combine(App.Dir, "run.daq");
+                Gui.Run(() => l_window.DaqFilename = l_run);
                 Gui.Post(() => Gui.Find<Button>(l_window, x_b => x_b.Label == "HG Monitoring Plot").Click());
                 ChooseAllChannels();
                 Gui.Click(l_window, "Connect");
-                Gui.Click(l_window, "Start DAQ");
-                var l_plot = WaitForWindow<HistogramPlotWindow>(x_w => x_w.SummaryText.Contains("CH9"));
+                Gui.Run(() =>
+                {
+                    Gui.Find<Button>(l_window, x_b => x_b.Label == "Start DAQ").Click();
+                    Assert.True(SpinWait.SpinUntil(() => File.Exists(l_run) && new FileInfo(l_run).Length >= l_words.Length * 4L - 4096, 20000));
+                });
+                var l_plot = WaitForWindow<HistogramPlotWindow>(x_w => x_w.SummaryText.Contains("CH10: 2000000 events"));
                 Assert.Equal(new[] { "CH2: 3 events, mean 16.00", "CH9: 5 events, mean 32.00" }, Gui.Run(() => l_plot.SummaryText).Split('\n').Take(2));
 
                 Gui.Post(() => Gui.Find<Button>(l_window, x_b => x_b.Label == "HG Monitoring Plot").Click());
